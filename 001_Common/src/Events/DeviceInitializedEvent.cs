@@ -1,0 +1,12 @@
+using Prism.Events;
+
+namespace Common.Events
+{
+    /// <summary>
+    /// Carries no payload; subscribers only learn that device initialization happened.
+    /// </summary>
+    public class DeviceInitializedEvent : PubSubEvent
+    {
+
+    }
+}

@@ -1,0 +1,39 @@
+using System.IO.Compression;
+using System.Windows;
+using System.Windows.Forms;
+using LorriTia.Common.Authentication.AzureUtility;
+using LorriTia.Helpers;
+using LorriTia.Common.Telemetry;
+using LorriTia.Models;
+using LorriTia.ViewModels.Dialogues;
+using LorriTia.Services.Interfaces;
+using Prism.Commands;
+using Prism.Events;
+using Prism.Ioc;
+using Prism.Mvvm;
+using Prism.Regions;
+using LorriTia.Common.Enums;
+using LorriTia.Common.EventClasses;
+using LorriTia.Common.ReleaseFrameworkToDeviceEvent;
+using LorriTia.Constants;
+using LorriTia.Exceptions;
+using LorriTia.Views;
+using LorriTia.Common.CustomerReleaseJsonFormat;
+using LorriTia.Services.Helpers;
+
+namespace LorriTia.ViewModels
+{
+    public partial class MainWindowViewModel : BindableBase, INavigationAware
+    {
+        /// <summary>
+        /// Runs when the pointer enters the device details option. It only sets the hint text and
+        /// hover image and never restores them, so resetting both on pointer exit has to happen
+        /// outside this method.
+        /// </summary>
+        private void HandleDeviceDetailsButtonMouseEnter()
+        {
+            DescriptionLabelContent = "Use this option to view device details.";
+            DeviceDetailsButtonImageSource = Images.DeviceDetailsButtonHoverImage;
+        }
+    }
+}
