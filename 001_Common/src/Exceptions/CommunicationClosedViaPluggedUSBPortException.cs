@@ -1,0 +1,8 @@
+using System;
+
+namespace Common.Exceptions
+{
+    public class CommunicationClosedViaPluggedUSBPortException : Exception
+    {
+    }
+}

@@ -1,0 +1,15 @@
+using System;
+
+namespace Common.Exceptions
+{
+    public class DeviceNotFoundException : Exception
+    {
+        public DeviceNotFoundException()
+        {
+        }
+
+        public DeviceNotFoundException(string message) : base(message)
+        {
+        }
+    }
+}

@@ -1,0 +1,11 @@
+using System;
+
+namespace Common.Exceptions
+{
+    public class ServerRefusedToRegisterDeviceException : Exception
+    {
+        public ServerRefusedToRegisterDeviceException(string message) : base(message)
+        {
+        }
+    }
+}

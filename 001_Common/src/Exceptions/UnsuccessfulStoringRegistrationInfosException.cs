@@ -1,0 +1,11 @@
+using System;
+
+namespace Common.Exceptions
+{
+    public class UnsuccessfulStoringRegistrationInfosException : Exception
+    {
+        public UnsuccessfulStoringRegistrationInfosException(string message) : base(message)
+        {
+        }
+    }
+}
