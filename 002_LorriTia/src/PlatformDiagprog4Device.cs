@@ -17,7 +17,7 @@ namespace LorriTia
     {
         public static IHidDevice DeviceDirectHandler { get; set; }
 
-        public static async Task<byte[]> ReadHidReport(HidCommandModel hidCommand, bool checkResponseValidity = false)
+        public static async Task<byte[]> ReadHidReport(HidCommandModel hidCommand, bool checkResponseValidity = false, bool isWaitingForResponse = true)
         {
             // The flag is cleared before throwing so that only this call is cancelled and the next
             // one can run.
@@ -31,6 +31,13 @@ namespace LorriTia
             {
                 Data = HidCommandToBufferConverter.Convert(hidCommand)
             };
+
+            // A command the device answers by restarting gets no reply to read.
+            if (!isWaitingForResponse)
+            {
+                await DeviceDirectHandler.WriteReportAsync(hidSendReport, 10000);
+                return new byte[0];
+            }
 
             var hidReadCounter = 0;
 

@@ -46,5 +46,149 @@ namespace LorriTia.Properties {
                 resourceCulture = value;
             }
         }
+        
+        /// <summary>
+        ///   Looks up the base64 PNG of the UpdateDevice image.
+        /// </summary>
+        internal static string UpdateDevice {
+            get {
+                return ResourceManager.GetString("UpdateDevice", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up the base64 PNG of the UpdateDeviceColoured image.
+        /// </summary>
+        internal static string UpdateDeviceColoured {
+            get {
+                return ResourceManager.GetString("UpdateDeviceColoured", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up the base64 PNG of the DownloadFiles image.
+        /// </summary>
+        internal static string DownloadFiles {
+            get {
+                return ResourceManager.GetString("DownloadFiles", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up the base64 PNG of the DownloadFilesColoured image.
+        /// </summary>
+        internal static string DownloadFilesColoured {
+            get {
+                return ResourceManager.GetString("DownloadFilesColoured", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up the base64 PNG of the SendAllData image.
+        /// </summary>
+        internal static string SendAllData {
+            get {
+                return ResourceManager.GetString("SendAllData", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up the base64 PNG of the SendAllDataColoured image.
+        /// </summary>
+        internal static string SendAllDataColoured {
+            get {
+                return ResourceManager.GetString("SendAllDataColoured", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up the base64 PNG of the MemoryData image.
+        /// </summary>
+        internal static string MemoryData {
+            get {
+                return ResourceManager.GetString("MemoryData", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up the base64 PNG of the MemoryDataColoured image.
+        /// </summary>
+        internal static string MemoryDataColoured {
+            get {
+                return ResourceManager.GetString("MemoryDataColoured", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up the base64 PNG of the RegisterDevice image.
+        /// </summary>
+        internal static string RegisterDevice {
+            get {
+                return ResourceManager.GetString("RegisterDevice", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up the base64 PNG of the RegisterDeviceColoured image.
+        /// </summary>
+        internal static string RegisterDeviceColoured {
+            get {
+                return ResourceManager.GetString("RegisterDeviceColoured", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up the base64 PNG of the ShowMoreDeviceDetailsOUT image.
+        /// </summary>
+        internal static string ShowMoreDeviceDetailsOUT {
+            get {
+                return ResourceManager.GetString("ShowMoreDeviceDetailsOUT", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up the base64 PNG of the DeviceDetailsButtonHoverImage image.
+        /// </summary>
+        internal static string DeviceDetailsButtonHoverImage {
+            get {
+                return ResourceManager.GetString("DeviceDetailsButtonHoverImage", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up the base64 PNG of the SoftwareInfo image.
+        /// </summary>
+        internal static string SoftwareInfo {
+            get {
+                return ResourceManager.GetString("SoftwareInfo", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up the base64 PNG of the SoftwareInfoColoured image.
+        /// </summary>
+        internal static string SoftwareInfoColoured {
+            get {
+                return ResourceManager.GetString("SoftwareInfoColoured", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up the base64 PNG of the XRedBlack image.
+        /// </summary>
+        internal static string XRedBlack {
+            get {
+                return ResourceManager.GetString("XRedBlack", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up the base64 PNG of the LogoBW image.
+        /// </summary>
+        internal static string LogoBW {
+            get {
+                return ResourceManager.GetString("LogoBW", resourceCulture);
+            }
+        }
     }
 }

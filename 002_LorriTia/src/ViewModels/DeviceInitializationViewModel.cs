@@ -44,7 +44,7 @@ namespace LorriTia.ViewModels
 
         #region Fields
         /// <summary>
-        /// Undefined means the view just closes, even on success.
+        /// None means the view just closes, even on success.
         /// </summary>
         private ViewsAvailableForNavigation viewToNavigateAfterInitialization;
         /// <summary>
@@ -526,7 +526,7 @@ namespace LorriTia.ViewModels
             {
                 await Application.Current.Dispatcher.BeginInvoke(new Action(() =>
                 {
-                    if (navigateOnFinish && viewToNavigateAfterInitialization != ViewsAvailableForNavigation.Undefined)
+                    if (navigateOnFinish && viewToNavigateAfterInitialization != ViewsAvailableForNavigation.None)
                     {
                         RaiseEventForNavigation(viewToNavigateAfterInitialization);
                     }
@@ -677,7 +677,7 @@ namespace LorriTia.ViewModels
         }
 
         /// <summary>
-        /// Undefined and unlisted values publish nothing.
+        /// None and unlisted values publish nothing.
         /// </summary>
         private void RaiseEventForNavigation(ViewsAvailableForNavigation viewToNavigateAfterInitialization)
         {

@@ -1,4 +1,5 @@
 using Common;
+using Common.Enums;
 using Common.Exceptions;
 using Common.Services;
 using LorriTia.Services;
@@ -14,7 +15,7 @@ using System.Net.Http;
 using System.Threading.Tasks;
 using System.Windows;
 using IOException = System.IO.IOException;
-using PLATFORM = PlatformDiagprog4Device;
+using PLATFORM = LorriTia.PlatformDiagprog4Device;
         
 namespace LorriTia.ViewModels
 {
@@ -78,12 +79,13 @@ namespace LorriTia.ViewModels
 
         private async Task HandleCancelDeviceUpdate()
         {
-            // Only the button caption changes here. The flow itself reacts to cancellation through
+            // The caption changes and the shared flag is raised. The flow reacts to it through
             // SharedResources.CancelOperationRequested and OperationCancelledByUserException.
             await Application.Current.Dispatcher.BeginInvoke(() =>
             {
                 CancelDeviceUpdateButtonText = "Cancelling...";
             });
+            SharedResources.CancelOperationRequested = true;
         }
 
         /// <summary>
@@ -465,9 +467,9 @@ namespace LorriTia.ViewModels
 
         private async Task RunDeviceInitializer()
         {
-            // "DownloadUpdateView" is passed under NavigateToViewOnFinish as the view to return to
-            // once initialization finishes.
-            NavigationParameters navigationParams = new NavigationParameters() { { "NavigateToViewOnFinish", "DownloadUpdateView" } };
+            // DeviceUpdate is passed under ViewToNavigateAfterInitialization as the view to return
+            // to once initialization finishes.
+            NavigationParameters navigationParams = new NavigationParameters() { { "ViewToNavigateAfterInitialization", ViewsAvailableForNavigation.DeviceUpdate } };
 
             await Application.Current.Dispatcher.BeginInvoke(() =>
             {

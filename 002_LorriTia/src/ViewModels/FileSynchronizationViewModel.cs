@@ -1,4 +1,5 @@
 using Common;
+using Common.Enums;
 using Common.Exceptions;
 using Common.Models;
 using Common.Services;
@@ -740,7 +741,7 @@ namespace LorriTia.ViewModels
         private async Task RunDeviceInitializer()
         {
             NavigationParameters navigationParams = new NavigationParameters()
-                {{"NavigateToViewOnFinish", "FileSynchronizationView"}};
+                {{"ViewToNavigateAfterInitialization", ViewsAvailableForNavigation.FileSynchronization}};
 
             await Application.Current.Dispatcher.BeginInvoke(new Action(() =>
             {

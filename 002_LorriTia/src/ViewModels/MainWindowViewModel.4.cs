@@ -1,27 +1,5 @@
-using LorriTia.BusinessLogic.Services.Interfaces;
-using LorriTia.BusinessLogic.Utilities;
-using LorriTia.CommonModules.Constants;
-using LorriTia.CommonModules.ErrorHandlers;
-using LorriTia.CommonModules.Models;
-using LorriTia.DeviceCommunication.Constants;
-using LorriTia.DeviceCommunication.Helpers;
-using LorriTia.DeviceCommunication.Helpers.Interfaces;
-using LorriTia.DeviceCommunication.Models;
-using LorriTia.DeviceCommunication.WindowsHidFilter;
-using LorriTia.Extensions;
-using LorriTia.Models;
-using LorriTia.Models.Configuration.BottomPanel;
-using LorriTia.Models.Enums;
-using LorriTia.Resources.Locales;
-using LorriTia.Resources.Styles;
+using LorriTia.Properties;
 using LorriTia.Services;
-using LorriTia.Services.Helpers;
-using LorriTia.Services.Helpers.Interfaces;
-using LorriTia.Services.Interfaces;
-using LorriTia.Services.WindowsFormsBridge;
-using LorriTia.Validation.Interfaces;
-using LorriTia.ViewModels.MenuConfiguration;
-using LorriTia.ViewModels.Popups;
 using LorriTia.Views;
 using Prism.Commands;
 using Prism.DryIoc;
@@ -43,7 +21,7 @@ namespace LorriTia.ViewModels
             DescriptionLabelContent = string.Empty;
             // Put the default "show more details" image back, so the button no longer looks
             // hovered after the pointer is gone.
-            DeviceDetailsButtonImageSource = DeviceDetailsButtonImages.ShowMoreDeviceDetailsOUT;
+            DeviceDetailsButtonImageSource = Resources.ShowMoreDeviceDetailsOUT;
         }
     }
 }

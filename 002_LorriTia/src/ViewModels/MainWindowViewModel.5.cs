@@ -1,25 +1,13 @@
 using System.IO.Compression;
 using System.Windows;
 using System.Windows.Forms;
-using LorriTia.Common.Authentication.AzureUtility;
-using LorriTia.Helpers;
-using LorriTia.Common.Telemetry;
-using LorriTia.Models;
-using LorriTia.ViewModels.Dialogues;
-using LorriTia.Services.Interfaces;
+using LorriTia.Properties;
 using Prism.Commands;
 using Prism.Events;
 using Prism.Ioc;
 using Prism.Mvvm;
 using Prism.Regions;
-using LorriTia.Common.Enums;
-using LorriTia.Common.EventClasses;
-using LorriTia.Common.ReleaseFrameworkToDeviceEvent;
-using LorriTia.Constants;
-using LorriTia.Exceptions;
 using LorriTia.Views;
-using LorriTia.Common.CustomerReleaseJsonFormat;
-using LorriTia.Services.Helpers;
 
 namespace LorriTia.ViewModels
 {
@@ -33,7 +21,7 @@ namespace LorriTia.ViewModels
         private void HandleDeviceDetailsButtonMouseEnter()
         {
             DescriptionLabelContent = "Use this option to view device details.";
-            DeviceDetailsButtonImageSource = Images.DeviceDetailsButtonHoverImage;
+            DeviceDetailsButtonImageSource = Resources.DeviceDetailsButtonHoverImage;
         }
     }
 }

@@ -1,20 +1,12 @@
+using LorriTia.Properties;
 using Prism.Mvvm;
-using Prism.Navigation;
 using Prism.Regions;
 using Prism.Services.Dialogs;
-using DryIoc;
 using System.Windows;
-using LorriTia.Services.DialogService;
-using LorriTia.Services.ErrorHandlingService;
 using Common;
-using LorriTia.Helpers;
 using System.Runtime;
 using System.Windows.Threading;
 using System.Net.Http;
-using LorriTia.Services.BaseDataService;
-using LorriTia.Helpers.MouseServices;
-using LorriTia.Helpers.ButtonSoundService;
-using Common.Services.ButtonSoundService;
 
 namespace LorriTia.ViewModels
 {
@@ -29,7 +21,7 @@ namespace LorriTia.ViewModels
         private void HandleSoftwareInfoButtonMouseEnter()
         {
             DescriptionLabelContent = "Use this option to view information about this software.";
-            SoftwareInfoButtonImageSource = Constants.Image.Icons.SoftwareInfoColoured;
+            SoftwareInfoButtonImageSource = Resources.SoftwareInfoColoured;
         }
         #endregion
     }

@@ -114,7 +114,7 @@ public class RegistrationViewModel : BindableBase, INavigationAware
 
         foreach (CultureInfo ci in CultureInfo.GetCultures(CultureTypes.SpecificCultures))
         {
-            RegionInfo ri = new RegionInfo(ci.LCID);
+            RegionInfo ri = new RegionInfo(ci.Name);
 
             if (!countryNames.Contains(ri.EnglishName))
             {

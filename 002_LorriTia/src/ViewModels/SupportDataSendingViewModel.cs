@@ -1,4 +1,5 @@
 using Common;
+using Common.Enums;
 using Common.Exceptions;
 using Common.Models;
 using Common.Services;
@@ -255,11 +256,11 @@ namespace LorriTia.ViewModels
 
         private async Task RunDeviceInitializer()
         {
-            // Names this view under NavigateToViewOnFinish. If the initializer navigates back
+            // Names this view under ViewToNavigateAfterInitialization. If the initializer navigates back
             // here, OnNavigatedTo starts Send from the beginning.
             var navigationParams = new NavigationParameters()
             {
-                { "NavigateToViewOnFinish", "SupportDataSendingView" }
+                { "ViewToNavigateAfterInitialization", ViewsAvailableForNavigation.SupportDataSending }
             };
 
             await Application.Current.Dispatcher.BeginInvoke((Action)(() =>

@@ -1,5 +1,3 @@
-using Common.Wrappers;
-using Common.Wrappers.Dialogs;
 using LorriTia.ViewModels;
 using Polly;
 using Prism.Services.Dialogs;

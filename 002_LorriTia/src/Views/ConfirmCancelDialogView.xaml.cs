@@ -1,0 +1,12 @@
+using System.Windows.Controls;
+
+namespace LorriTia.Views
+{
+    public partial class ConfirmCancelDialogView : UserControl
+    {
+        public ConfirmCancelDialogView()
+        {
+            InitializeComponent();
+        }
+    }
+}
