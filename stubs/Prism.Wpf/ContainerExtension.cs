@@ -1,8 +1,10 @@
 // Stand-in for the DryIoc container of the Prism.DryIoc package (not served here), built on
 // Microsoft.Extensions.DependencyInjection. Like Prism's DryIoc set-up, it also makes concrete types that
-// were never registered.
+// were never registered, through their largest constructor.
 using System;
 using System.Collections.Generic;
+using System.Linq;
+using System.Reflection;
 using Microsoft.Extensions.DependencyInjection;
 using Prism.Ioc;
 
@@ -37,7 +39,14 @@ namespace Prism.DryIoc
         public object Resolve(Type type)
         {
             provider ??= services.BuildServiceProvider();
-            return provider.GetService(type) ?? ActivatorUtilities.CreateInstance(provider, type);
+            object registered = provider.GetService(type);
+            if (registered != null)
+            {
+                return registered;
+            }
+
+            ConstructorInfo constructor = type.GetConstructors().OrderByDescending(candidate => candidate.GetParameters().Length).First();
+            return constructor.Invoke(constructor.GetParameters().Select(parameter => Resolve(parameter.ParameterType)).ToArray());
         }
 
         public T Resolve<T>() => (T)Resolve(typeof(T));
