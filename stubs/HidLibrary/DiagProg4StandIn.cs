@@ -27,10 +27,10 @@ namespace HidLibrary
 
         public uint UserSerialNumber { get; } = 0x0001E240;
         public byte[] UniqueSerialNumber { get; } = { 0x4B, 0x31, 0x07, 0xA2, 0x19, 0x5C, 0x00, 0x3E, 0x88, 0x21, 0xF0, 0x6D };
-        public uint ActivationCounter { get; set; } = 5;
+        public uint ActivationCounter { get; } = 5;
         public uint Timestamp { get; } = 1_700_000_000;
         /// <summary>Major, minor, release, build timestamp (big-endian).</summary>
-        public byte[] SoftwareVersion { get; set; } = { 0, 14, 2, 0x65, 0x1F, 0x2A, 0x40 };
+        public byte[] SoftwareVersion { get; } = { 0, 14, 2, 0x65, 0x1F, 0x2A, 0x40 };
         public byte[] HardwareVersion { get; } = { 1, 2, 0, 0x5E, 0x0B, 0xE1, 0x00 };
         public byte[] FirmwareVersion { get; } = { 3, 1, 7, 0x64, 0xA0, 0x3C, 0x80 };
         public byte Language { get; } = 1;
