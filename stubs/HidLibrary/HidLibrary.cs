@@ -9,14 +9,12 @@ namespace HidLibrary
 {
     public enum DeviceMode
     {
-        NonOverlapped = 0,
         Overlapped = 1
     }
 
     [Flags]
     public enum ShareMode
     {
-        Exclusive = 0,
         ShareRead = 1,
         ShareWrite = 2
     }

@@ -34,22 +34,10 @@ namespace Prism.Common
         {
             foreach (var entry in entries)
             {
-                if (entry.Key != key)
-                {
-                    continue;
-                }
-
-                if (entry.Value is T typed)
+                if (entry.Key == key && entry.Value is T typed)
                 {
                     return typed;
                 }
-
-                if (entry.Value is string text && typeof(T).IsEnum)
-                {
-                    return (T)Enum.Parse(typeof(T), text);
-                }
-
-                return entry.Value == null ? default : (T)Convert.ChangeType(entry.Value, typeof(T));
             }
 
             return default;
