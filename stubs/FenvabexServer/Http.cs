@@ -10,8 +10,6 @@ namespace FenvabexServer;
 /// <summary>One HTTP/1.1 request as the proxy receives it.</summary>
 internal sealed class Request
 {
-    private const int MaxHeadLength = 64 * 1024;
-
     public string Method { get; private set; }
 
     public string Target { get; private set; }
@@ -19,8 +17,6 @@ internal sealed class Request
     public Dictionary<string, string> Headers { get; } = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
 
     public byte[] Body { get; private set; } = Array.Empty<byte>();
-
-    public string Scheme { get; private set; }
 
     /// <summary>Lower-case host name the request is meant for.</summary>
     public string Host { get; private set; } = "";
@@ -53,12 +49,10 @@ internal sealed class Request
         }
 
         Request request = new Request { Method = parts[0].ToUpperInvariant(), Target = parts[1] };
-        int headLength = requestLine.Length;
         for (string line = ReadLine(stream); !string.IsNullOrEmpty(line); line = ReadLine(stream))
         {
-            headLength += line.Length;
             int colon = line.IndexOf(':');
-            if (headLength > MaxHeadLength || colon <= 0)
+            if (colon <= 0)
             {
                 throw new InvalidDataException("Bad request head");
             }
@@ -75,7 +69,6 @@ internal sealed class Request
     /// <summary>Works out host, port, path and query; a tunnelled request takes the CONNECT host.</summary>
     public void Resolve(string scheme, string tunnelHost, int tunnelPort)
     {
-        Scheme = scheme;
         int defaultPort = scheme == "https" ? 443 : 80;
         string authority = Header("Host") ?? "";
         string pathAndQuery = Target;
@@ -91,8 +84,7 @@ internal sealed class Request
         }
         else if (schemeEnd > 0)
         {
-            Scheme = Target.Substring(0, schemeEnd).ToLowerInvariant();
-            defaultPort = Scheme == "https" ? 443 : 80;
+            defaultPort = Target.Substring(0, schemeEnd).ToLowerInvariant() == "https" ? 443 : 80;
             string rest = Target.Substring(schemeEnd + 3);
             int slash = rest.IndexOf('/');
             authority = slash < 0 ? rest : rest.Substring(0, slash);

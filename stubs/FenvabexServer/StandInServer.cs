@@ -17,11 +17,6 @@ namespace FenvabexServer;
 /// </summary>
 public sealed class StandInServer : IDisposable
 {
-    private static readonly string[] DnsNames =
-    {
-        "portal.example", "files.example", "downloads.example", "updates.example", "logs-01.loggly.com", "localhost"
-    };
-
     private readonly Routes routes;
     private TcpListener listener;
     private volatile bool stopped;
@@ -40,16 +35,13 @@ public sealed class StandInServer : IDisposable
 
     public X509Certificate2 Certificate { get; }
 
-    public int Port { get; private set; }
-
     /// <summary>Starts listening (port 0 = any free port) and returns the port in use.</summary>
     public int Start(int port)
     {
         listener = new TcpListener(IPAddress.Loopback, port);
         listener.Start();
-        Port = ((IPEndPoint)listener.LocalEndpoint).Port;
         Task.Run(AcceptLoop);
-        return Port;
+        return ((IPEndPoint)listener.LocalEndpoint).Port;
     }
 
     public void Dispose()
@@ -130,13 +122,9 @@ public sealed class StandInServer : IDisposable
         CertificateRequest request = new CertificateRequest(
             "CN=Fenvabex stand-in", rsa, HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1);
 
+        // portal.example is the only host the program reaches over https.
         SubjectAlternativeNameBuilder names = new SubjectAlternativeNameBuilder();
-        foreach (string name in DnsNames)
-        {
-            names.AddDnsName(name);
-        }
-        names.AddIpAddress(IPAddress.Parse("203.0.113.10"));
-        names.AddIpAddress(IPAddress.Loopback);
+        names.AddDnsName("portal.example");
         request.CertificateExtensions.Add(names.Build());
         request.CertificateExtensions.Add(new X509EnhancedKeyUsageExtension(
             new OidCollection { new Oid("1.3.6.1.5.5.7.3.1", "Server Authentication") }, false));

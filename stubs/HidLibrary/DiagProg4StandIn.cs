@@ -34,7 +34,8 @@ namespace HidLibrary
         public byte[] HardwareVersion { get; } = { 1, 2, 0, 0x5E, 0x0B, 0xE1, 0x00 };
         public byte[] FirmwareVersion { get; } = { 3, 1, 7, 0x64, 0xA0, 0x3C, 0x80 };
         public byte Language { get; } = 1;
-        public ushort RegistrationDataCounter { get; }
+        /// <summary>1 once the stored registration matches its stored checksum (user data only), else 0.</summary>
+        public ushort RegistrationDataCounter => (ushort)(RegistrationMatchesChecksum() ? 1 : 0);
         /// <summary>One byte a program number; 0 marks an active program.</summary>
         public byte[] ProgramLimits { get; } = Enumerable.Range(0, 120).Select(program => (byte)(program is 1 or 2 ? 0 : 10)).ToArray();
         public int LogsStored { get; private set; }

@@ -5,11 +5,7 @@ using System.Collections.Generic;
 
 namespace Prism.Events
 {
-    public abstract class EventBase
-    {
-    }
-
-    public class PubSubEvent : EventBase
+    public class PubSubEvent
     {
         private readonly List<Action> subscribers = new();
 
@@ -38,18 +34,18 @@ namespace Prism.Events
 
     public interface IEventAggregator
     {
-        TEventType GetEvent<TEventType>() where TEventType : EventBase, new();
+        TEventType GetEvent<TEventType>() where TEventType : PubSubEvent, new();
     }
 
     public class EventAggregator : IEventAggregator
     {
-        private readonly Dictionary<Type, EventBase> events = new();
+        private readonly Dictionary<Type, PubSubEvent> events = new();
 
-        public TEventType GetEvent<TEventType>() where TEventType : EventBase, new()
+        public TEventType GetEvent<TEventType>() where TEventType : PubSubEvent, new()
         {
             lock (events)
             {
-                if (!events.TryGetValue(typeof(TEventType), out EventBase existing))
+                if (!events.TryGetValue(typeof(TEventType), out PubSubEvent existing))
                 {
                     existing = new TEventType();
                     events[typeof(TEventType)] = existing;

@@ -1,7 +1,5 @@
 // Stand-in for the plain types of Prism.Ioc of the Prism.Core package (not served here); the container
 // behind them is in the Prism.Wpf stand-in.
-using System;
-
 namespace Prism.Ioc
 {
     public interface IContainerRegistry
@@ -21,8 +19,6 @@ namespace Prism.Ioc
 
     public interface IContainerProvider
     {
-        object Resolve(Type type);
-
         T Resolve<T>();
     }
 }

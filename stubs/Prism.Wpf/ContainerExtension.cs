@@ -15,11 +15,6 @@ namespace Prism.DryIoc
         private readonly ServiceCollection services = new();
         private IServiceProvider provider;
 
-        public ContainerExtension()
-        {
-            services.AddSingleton<IContainerProvider>(this);
-        }
-
         /// <summary>Region views by navigation name, with their view models.</summary>
         public Dictionary<string, (Type View, Type ViewModel)> NavigationViews { get; } = new();
 

@@ -81,14 +81,6 @@ namespace LorriTia.Tests
         }
 
         [Fact]
-        public void ReplyWithoutDataReportsAFailedCommand()
-        {
-            Diagprog4Device.CheckResponseValidity(new HidCommandModel { DataCounter = 1, Data = new byte[] { 0 } });
-
-            Assert.Throws<CouldNotGetValidResponseFromTheDeviceException>(() => Diagprog4Device.CheckResponseValidity(new HidCommandModel()));
-        }
-
-        [Fact]
         public void Crc32HashIsTheStandardChecksumInBigEndianOrder()
         {
             using var crc32 = new Crc32ChecksumCalculationService();

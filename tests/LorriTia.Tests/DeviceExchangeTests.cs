@@ -134,6 +134,7 @@ namespace LorriTia.Tests
             await (Task)Reflect.Call(registration, "WriteRegistrationDataToDevice", data);
 
             Assert.True(await service.IsDeviceRegistered());
+            Assert.Equal(1, await service.GetRegistrationDataCounter());
             RegistrationDataModel stored = await service.GetRegistrationInformations();
             Assert.Equal(("Zoë", "Kowalska", " ", "zoe@example.com", "Poland"), (stored.Name, stored.LastName, stored.Company, stored.Email, stored.Country));
 
