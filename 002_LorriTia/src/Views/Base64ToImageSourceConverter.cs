@@ -7,21 +7,22 @@ using System.Windows.Media.Imaging;
 namespace LorriTia.Views
 {
     /// <summary>
-    /// Turns a base64 PNG string into a frozen BitmapImage. Null or empty text gives no image.
+    /// Turns a base64 PNG string into a frozen BitmapImage. Null, empty or non-base64 text gives no
+    /// image.
     /// </summary>
     public class Base64ToImageSourceConverter : IValueConverter
     {
         public object Convert(object value, Type targetType, object parameter, CultureInfo culture)
         {
             string text = value as string;
-            if (string.IsNullOrEmpty(text))
+            byte[] bytes = new byte[text?.Length ?? 0];
+            if (string.IsNullOrEmpty(text) || !System.Convert.TryFromBase64String(text, bytes, out int length))
             {
                 return null;
             }
 
-            byte[] bytes = System.Convert.FromBase64String(text);
             BitmapImage image = new BitmapImage();
-            using (MemoryStream stream = new MemoryStream(bytes))
+            using (MemoryStream stream = new MemoryStream(bytes, 0, length))
             {
                 image.BeginInit();
                 image.StreamSource = stream;

@@ -12,11 +12,38 @@ namespace LorriTia.Services.DeviceInitialization
     public static class DriveLetterExtractorService
     {
         /// <summary>
-        /// The drive ("E:") of the USB disk whose PNP id carries the device's vendor and product ids,
-        /// through its partition and its logical disk. Empty when that disk holds no logical disk.
+        /// The DiagProg4's USB device is the PnP entity "USB\VID_283F&amp;PID_4400\&lt;serial&gt;" (or PID 4401).
+        /// The USB disk of the same device has a PNP id whose last part begins with that serial number
+        /// and "&amp;"; its partition's logical disk gives the drive ("E:"). Empty when no such device,
+        /// disk or logical disk is found, so the caller's fallbacks run.
         /// </summary>
         public static string Extract()
         {
+            string[] deviceIdPrefixes =
+            {
+                $"USB\\VID_{AppConsts.HIDVendorIdString}&PID_{AppConsts.HIDProductId1String}\\",
+                $"USB\\VID_{AppConsts.HIDVendorIdString}&PID_{AppConsts.HIDProductId2String}\\",
+            };
+            List<string> serialNumbers = new();
+
+            using (ManagementObjectSearcher usbSearcher = new($"SELECT DeviceID FROM Win32_PnPEntity WHERE DeviceID LIKE 'USB\\\\VID_{AppConsts.HIDVendorIdString}%'"))
+            {
+                foreach (ManagementObject usbDevice in usbSearcher.Get())
+                {
+                    string deviceId = (usbDevice["DeviceID"] as string ?? string.Empty).ToUpperInvariant();
+                    string prefix = deviceIdPrefixes.FirstOrDefault(deviceId.StartsWith);
+                    if (prefix != null && deviceId.Length > prefix.Length)
+                    {
+                        serialNumbers.Add(deviceId.Substring(prefix.Length) + "&");
+                    }
+                }
+            }
+
+            if (serialNumbers.Count == 0)
+            {
+                return string.Empty;
+            }
+
             List<string> driveLetters = new();
             int deviceDisksCount = 0;
 
@@ -24,9 +51,9 @@ namespace LorriTia.Services.DeviceInitialization
             foreach (ManagementObject disk in searcher.Get())
             {
                 string pnpDeviceId = (disk["PNPDeviceID"] as string ?? string.Empty).ToUpperInvariant();
+                string instanceId = pnpDeviceId.Substring(pnpDeviceId.LastIndexOf('\\') + 1);
 
-                if (!pnpDeviceId.Contains(AppConsts.HIDVendorIdString) ||
-                    !(pnpDeviceId.Contains(AppConsts.HIDProductId1String) || pnpDeviceId.Contains(AppConsts.HIDProductId2String)))
+                if (!serialNumbers.Any(instanceId.StartsWith))
                 {
                     continue;
                 }
@@ -39,11 +66,6 @@ namespace LorriTia.Services.DeviceInitialization
                         driveLetters.Add(logicalDisk["DeviceID"] as string);
                     }
                 }
-            }
-
-            if (deviceDisksCount == 0)
-            {
-                throw new DeviceNotFoundException("DiagProg4 SD card was not found in the system.\nMake sure the device is properly connected and try again!");
             }
 
             if (deviceDisksCount > 1)
