@@ -63,9 +63,8 @@ namespace LorriTia
 
                 hidReadCounter++;
 
-                // This is checked after validation, so a fifth exchange throws even when its reply
-                // matched. Only the first four attempts can succeed.
-                if (hidReadCounter == 5)
+                // A fifth exchange whose reply still does not match gives up.
+                if (!isReadReportValid && hidReadCounter == 5)
                 {
                     throw new CouldNotGetValidResponseFromTheDeviceException();
                 }

@@ -57,7 +57,7 @@ namespace LorriTia.Tests
             Assert.Equal(new byte[] { 9 }, data);
             Assert.Equal((3, 2), (flaky.Writes, flaky.Reopens));
 
-            var broken = new EchoingDevice { WrongReplies = 4 };
+            var broken = new EchoingDevice { WrongReplies = 5 };
             PlatformDiagprog4Device.DeviceDirectHandler = broken;
 
             await Assert.ThrowsAsync<CouldNotGetValidResponseFromTheDeviceException>(() => PlatformDiagprog4Device.ReadHidReport(ReadLanguage()));

@@ -135,7 +135,7 @@ namespace LorriTia.Tests
             List<FlashFileDetailsModel> aliases = await fileSynchronization.FillAliasesDetails();
 
             Assert.Equal(File.ReadAllBytes(ServerStandIn.DataFile("files.example/diagprog/delete.dat")), File.ReadAllBytes(card + "\\delete.dat"));
-            Assert.Equal(new[] { "P001_ALIAS", "P002_VIRTUAL" }, aliases.Select(alias => alias.Filename).Where(name => name.Length > 0));
+            Assert.Equal(new[] { "P001_ALIAS", "P002_VIRTUAL" }, aliases.Select(alias => alias.Filename));
         }
 
         [Fact]

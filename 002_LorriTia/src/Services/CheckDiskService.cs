@@ -26,8 +26,8 @@ namespace LorriTia.Services
                 UseShellExecute = true,
             };
 
-            Process process = Process.Start(processStartInfo) ?? throw new Exception("Unable to start Check Disk tool!");
-            process.WaitForExit();
+            using Process process = Process.Start(processStartInfo) ?? throw new Exception("Unable to start Check Disk tool!");
+            await process.WaitForExitAsync();
 
             var message = process.ExitCode switch
             {

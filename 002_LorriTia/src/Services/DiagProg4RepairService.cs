@@ -91,8 +91,9 @@ namespace LorriTia.Services
                     //----------------------------------------
                 }
             }
-            catch (Exception)
+            catch (Exception exception)
             {
+                await ShowErrorDialog(exception, "DiagProg4 Manager was unable to repair the device.\nIf problem will still occur please try using BETA version.");
             }
         }
 

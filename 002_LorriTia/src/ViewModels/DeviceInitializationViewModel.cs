@@ -448,8 +448,9 @@ namespace LorriTia.ViewModels
                 catch (Exception) { }
 
                 // Download or parse failures are swallowed, so initialization still finishes. In
-                // that case only whatever ServerMessage already held is shown.
-                if (Diagprog4Device.ServerMessage.Messages != null && Diagprog4Device.ServerMessage.Messages.Count > 0)
+                // that case only whatever ServerMessage already held is shown; an empty response
+                // leaves it null.
+                if (Diagprog4Device.ServerMessage?.Messages != null && Diagprog4Device.ServerMessage.Messages.Count > 0)
                 {
                     await ChangeProcessingMessage("Showing new messages from the server...");
                     
@@ -488,6 +489,8 @@ namespace LorriTia.ViewModels
             }
             catch (OperationCancelledByUserException)
             {
+                PlatformDiagprog4Device.DeviceDirectHandler.CloseDevice();
+                PlatformDiagprog4Device.DeviceDirectHandler.Dispose();
                 string message = "Operation cancelled by user!";
                 await wrappedDialogService.ShowConfirmDialog(message);
             }
@@ -498,7 +501,9 @@ namespace LorriTia.ViewModels
             catch (CouldNotGetValidResponseFromTheDeviceException)
             {
                 // An invalid device response triggers a repair instead of an error dialog. The
-                // view still closes afterwards, without navigating.
+                // device is released and the view still closes afterwards, without navigating.
+                PlatformDiagprog4Device.DeviceDirectHandler.CloseDevice();
+                PlatformDiagprog4Device.DeviceDirectHandler.Dispose();
                 await ChangeProcessingMessage($"Trying to fix problems with initialization...");
                 await repairService.Repair().ConfigureAwait(true);
             }
@@ -605,8 +610,9 @@ namespace LorriTia.ViewModels
             driveLetter = driveLetter.ToUpper();
             string escapedDriveLetter = driveLetter.Replace("\\", "\\\\").Replace("'", "\\'");
 
-            ManagementObjectSearcher query = new ManagementObjectSearcher($"SELECT DirtyBitSet,BlockSize,DriveLetter,Label FROM Win32_Volume WHERE DriveLetter = '{escapedDriveLetter}'");
-            foreach (ManagementObject currentDisk in query.Get())
+            using ManagementObjectSearcher query = new ManagementObjectSearcher($"SELECT DirtyBitSet,BlockSize,DriveLetter,Label FROM Win32_Volume WHERE DriveLetter = '{escapedDriveLetter}'");
+            using ManagementObjectCollection volumes = query.Get();
+            foreach (ManagementObject currentDisk in volumes)
             {
                 if (SharedResources.CancelOperationRequested)
                 {
@@ -647,10 +653,10 @@ namespace LorriTia.ViewModels
                 if (System.IO.Directory.GetDirectories(currentDirectory).Any(t => t.ToLower().Contains("sw_files")))
                 {
                     string message = $"Selected directory: '{driveLetter}' but 'SW_Files' folder found also at '{currentDirectory}'.\nClick 'Confirm' to keep user's selected path or 'Close' to stop the initialization and start over.";
-                    // Confirm accepts the selection and stops the scan. Close throws
-                    // OperationCanceledException.
+                    // Confirm accepts the selection and stops the scan. Close cancels the
+                    // initialization.
                     if (await wrappedDialogService.ShowConfirmCancelDialog(message) == ButtonResult.OK) return;
-                    else throw new OperationCanceledException();
+                    else throw new OperationCancelledByUserException();
                 }
             }
         }

@@ -102,7 +102,8 @@ namespace LorriTia.ViewModels
             // Setting this flag is the only effect of cancelling. It is polled per file in
             // DeleteUselessFiles, GetFilesListForActivePrograms and
             // DownloadFilesForActivePrograms. Whichever loop sees it resets it before it throws
-            // OperationCancelledByUserException. The other steps run to completion.
+            // OperationCancelledByUserException. The other steps run to completion, and the
+            // synchronization clears the flag when it ends.
             SharedResources.CancelOperationRequested = true;
         }
 
@@ -717,6 +718,10 @@ namespace LorriTia.ViewModels
                 await ShowErrorDialog(ex, "Unexpected error occurred!" +
                     "\nOur team has been informed about the problem and will take a look at it.");
             }
+            finally
+            {
+                SharedResources.CancelOperationRequested = false;
+            }
 
             // This line is reached after success, cancel, an unexpected error, or an unsupported
             // device. Steps that fail return early and close the view themselves.
@@ -1000,7 +1005,7 @@ namespace LorriTia.ViewModels
             List<FlashFileDetailsModel> programsToDownload = new List<FlashFileDetailsModel>();
 
             List<FlashFileDetailsModel> flashFilesList = SharedResources.FlashFilesDetails;
-            List<ActivationMaskModel> activationMasks = SharedResources.ActivationMasksDetails;
+            List<ActivationMaskModel> activationMasks = Diagprog4Device.ActivationMasksForActivePrograms;
 
             foreach (var flashFile in flashFilesList)
             {
@@ -1020,20 +1025,20 @@ namespace LorriTia.ViewModels
                     throw new OperationCancelledByUserException();
                 }
 
-                // The file is a download candidate only when this stays false after all masks are
-                // tried.
-                bool wasDownloaded = false;
+                // The file is a download candidate only when a mask of an active program fits
+                // its name.
+                bool isFileOfActiveProgram = false;
 
                 foreach (var activationMask in activationMasks)
                 {
                     if (IsFlashFileFittingMask(flashFile.Filename, activationMask.Mask))
                     {
-                        wasDownloaded = true;
+                        isFileOfActiveProgram = true;
                         break;
                     }
                 }
 
-                if (!wasDownloaded)
+                if (isFileOfActiveProgram)
                 {
                     if (await FlashFileShouldBeDownloadedToSDCard(flashFile))
                     {

@@ -170,7 +170,7 @@ namespace LorriTia.ViewModels
                     // Polls once a second until a drive whose name starts with the root of
                     // DriveLetter is present and ready: "E:\Logs" gives root "E:\", which matches
                     // DriveInfo.Name "E:\". When the flag is already false the body still runs
-                    // once, adding a one-second delay.
+                    // once, adding a one-second delay. A cancel request ends the wait at once.
                     do
                     {
                         drive = DriveInfo.GetDrives().Where(d => d.Name.StartsWith(rootPath)).SingleOrDefault();
@@ -181,7 +181,7 @@ namespace LorriTia.ViewModels
 
                         await Task.Delay(TimeSpan.FromSeconds(1));
                     }
-                    while (Diagprog4Device.SupportDataIsBeingCreatedByDevice);
+                    while (Diagprog4Device.SupportDataIsBeingCreatedByDevice && !SharedResources.CancelOperationRequested);
 
                     if (SharedResources.CancelOperationRequested)
                     {
@@ -223,11 +223,21 @@ namespace LorriTia.ViewModels
                 await repairService.Repair();
             }
 
+            catch (Exception ex)
+            {
+                await ShowErrorDialog(ex, "Unexpected error occurred!\n" +
+                                          "Our team has been informed about the problem and will take a look at it.");
+            }
+
             finally
             {
                 // Runs on every exit, including the early return after starting initialization and
                 // the paths that already closed the view. Removing twice is harmless because
                 // CloseSupportDataSendingView does nothing once the view is gone from the region.
+                // The main window's SD card polling resumes, and a cancel pressed after the last
+                // checkpoint does not cancel the next operation.
+                Diagprog4Device.SupportDataIsBeingCreatedByDevice = false;
+                SharedResources.CancelOperationRequested = false;
                 await CloseSupportDataSendingView();
             }
         }
@@ -278,247 +288,263 @@ namespace LorriTia.ViewModels
             byte[] serverResponse = default;
             try
             {
-                logFiles = Directory.GetFiles(Diagprog4Device.DriveLetter, "*.log");
-                // With no logs, nothing is uploaded or deleted and the method reports failure, so
-                // the final summary says the logs were not sent.
-                if (logFiles.Count() == 0)
+                try
                 {
-                    const string message = "0 logs found.\n" +
-                                                            "Skipping sending logs.";
-                    await wrappedDialogService.ShowConfirmDialog(message);
-                    return false;
-                }
-
-                preparedFiles = new DataUploadModel[logFiles.Count()];
-
-                int counter = 1;
-                foreach (string logFile in logFiles)
-                {
-                    if (SharedResources.CancelOperationRequested)
+                    logFiles = Directory.GetFiles(Diagprog4Device.DriveLetter, "*.log");
+                    // With no logs, nothing is uploaded or deleted and the method reports failure, so
+                    // the final summary says the logs were not sent.
+                    if (logFiles.Count() == 0)
                     {
-                        SharedResources.CancelOperationRequested = false;
-                        throw new OperationCancelledByUserException();
+                        const string message = "0 logs found.\n" +
+                                                                "Skipping sending logs.";
+                        await wrappedDialogService.ShowConfirmDialog(message);
+                        return false;
                     }
 
-                    if (!Diagprog4Device.IsInitialized)
-                    {
-                        // Unlike the other errors here, a lost device is not reported in a dialog;
-                        // Send catches it and only closes the view.
-                        throw new DeviceNotFoundException();
-                    }
+                    preparedFiles = new DataUploadModel[logFiles.Count()];
 
-                    await ChangeProcessingMessage($"Preparing log file: {logFile}\n" +
-                                                $"Log {Array.IndexOf(logFiles, logFile) + 1} of {logFiles.Length}");
-
-                    var fs = File.OpenRead(logFile);
-                    var fileToPrepare = new DataUploadModel()
-                    {
-                        Name = "ufile" + counter.ToString(),
-                        Filename = Path.GetFileName(logFile),
-                        ContentType = "application/octet-stream",
-                        Stream = fs
-                    };
-
-
-                    preparedFiles.SetValue(fileToPrepare, counter - 1);
-
-                    counter++;
-                }
-            }
-            catch (PathTooLongException e)
-            {
-                await ShowErrorDialog(e, "Specified path or file name exceed the system-defined maximum length.");
-                return false;
-            }
-            catch (FileNotFoundException e)
-            {
-                await ShowErrorDialog(e, "Log file vanished when trying to open!\n" +
-                                                 "Skipping sending log files.");
-                return false;
-            }
-            catch (DirectoryNotFoundException e)
-            {
-                const string message = "The directory where the log files should be located does not exist.\n" +
-                                                          "Skipping sending log files.";
-                await ShowErrorDialog(e, message);
-                return false;
-            }
-            catch (IOException e)
-            {
-                const string message = "It was not possible to read log files from the specified directory.\n" +
-                                                          "Make sure reading from the specified location is allowed.";
-                await ShowErrorDialog(e, message);
-                return false;
-            }
-            catch (UnauthorizedAccessException)
-            {
-                await ShowErrorDialog(null, "Not enough permissions to read log files in selected folder.\n" +
-                                                       "Did you run the application as an administrator?");
-                return false;
-            }
-            catch (ArgumentException e)
-            {
-                await ShowErrorDialog(e, "Could not create the correct path to the log folder.\n" +
-                                                 "Skipping sending log files.");
-                return false;
-            }
-            catch (NotSupportedException e)
-            {
-                await ShowErrorDialog(e, "Could not create the correct path to the log folder.\n" +
-                                                 "Skipping sending log files.");
-                return false;
-            }
-            catch (InvalidCastException e)
-            {
-                await ShowErrorDialog(e, "Program was not able to cast log specification into a supported string.\n" +
-                                                 "Skipping sending log files.");
-                return false;
-            }
-            catch (IndexOutOfRangeException e)
-            {
-                const string message = "Log file vanished while processing!\n" +
-                                                          "Skipping sending log files.";
-                await ShowErrorDialog(e, message);
-                return false;
-            }
-
-
-            try
-            {
-                var additionalInfos = new NameValueCollection
-                {
-                    { "dp4sn", Diagprog4Device.SerialNumber },
-                    { "UpdateVer", Diagprog4Device.SoftwareVersion.SoftwareVersionAsString },
-                    { "AppVer", "2.24.01.23" }
-                };
-
-                await ChangeProcessingMessage("Uploading log files to server and waiting for response...");
-                serverResponse = FenvabexServerUploader.UploadLogFiles(preparedFiles, additionalInfos);
-            }
-            catch (WebException e)
-            {
-                await ShowErrorDialog(e, "Server not responded in required time.\n" +
-                                                 "Skipping sending logs.\n" +
-                                                 "Please try again later.");
-                return false;
-            }
-            catch (NotSupportedException e)
-            {
-                await ShowErrorDialog(e, "Server rejected log data.\n" +
-                                                 "Skipping sending logs.\n" +
-                                                 "Please try again later.");
-                return false;
-            }
-            catch (ArgumentException e)
-            {
-                await ShowErrorDialog(e, "Not all neccesary informations were provided.\n" +
-                                                 "Skipping sending logs.\n" +
-                                                 "Please try again later.");
-                return false;
-            }
-            catch (UriFormatException e)
-            {
-                await ShowErrorDialog(e, "Requested server URL was invalid.\n" +
-                                                 "Skipping sending logs.\n" +
-                                                 "Please try again later.");
-                return false;
-            }
-            catch (SecurityException e)
-            {
-                await ShowErrorDialog(e, "Server rejected connection due to lack of required permissions.\n" +
-                                                 "Skipping sending logs.\n" +
-                                                 "Please try again later.");
-                return false;
-            }
-            catch (IOException e)
-            {
-                await ShowErrorDialog(e, "The file or directory is corrupt and unreadable and can not be uploaded.\n" +
-                                                "Skipping sending logs.");
-                return false;
-            }
-
-
-            try
-            {
-                // Logs are deleted only when the decoded response contains "Done"; any other
-                // response leaves every file on the card.
-                if (Encoding.UTF8.GetString(serverResponse).Contains("Done"))
-                {
-                    foreach (DataUploadModel file in preparedFiles)
-                    {
-                        // The streams opened by File.OpenRead must be closed first; File.Delete
-                        // fails on a file that still has an open handle.
-                        file.Stream.Close();
-                    }
-
+                    int counter = 1;
                     foreach (string logFile in logFiles)
                     {
                         if (SharedResources.CancelOperationRequested)
                         {
                             SharedResources.CancelOperationRequested = false;
-                            // Cancelling here leaves the files already deleted gone and the rest
-                            // in place. The exception is not caught in this method and reaches the
-                            // handler in Send.
                             throw new OperationCancelledByUserException();
                         }
 
-                        // The length is read before the delete, since FileInfo cannot report it
-                        // afterwards. Adding it to FreeDiskSpace keeps the free-space check in
-                        // CreateNewestLogFile current.
-                        long fileLenght = new FileInfo(logFile).Length;
-                        File.Delete(logFile);
+                        if (!Diagprog4Device.IsInitialized)
+                        {
+                            // Unlike the other errors here, a lost device is not reported in a dialog;
+                            // Send catches it and only closes the view.
+                            throw new DeviceNotFoundException();
+                        }
 
-                        Diagprog4Device.FreeDiskSpace += fileLenght;
+                        await ChangeProcessingMessage($"Preparing log file: {logFile}\n" +
+                                                    $"Log {Array.IndexOf(logFiles, logFile) + 1} of {logFiles.Length}");
+
+                        var fs = File.OpenRead(logFile);
+                        var fileToPrepare = new DataUploadModel()
+                        {
+                            Name = "ufile" + counter.ToString(),
+                            Filename = Path.GetFileName(logFile),
+                            ContentType = "application/octet-stream",
+                            Stream = fs
+                        };
+
+
+                        preparedFiles.SetValue(fileToPrepare, counter - 1);
+
+                        counter++;
                     }
                 }
-            }
-            catch (ArgumentException e)
-            {
-                const string message = "Invalid response from the server.\n" +
-                                                          "Log files will not be deleted.\n" +
-                                                          "Skipping sending log files.";
-                await ShowErrorDialog(e, message);
-                return false;
-            }
-            catch (SecurityException e)
-            {
-                const string message = "Operating system blocked access to log files.\n" +
-                                                          "Log files will not be deleted.\n" +
-                                                          "Skipping sending log files.";
-                await ShowErrorDialog(e, message);
-                return false;
-            }
-            catch (UnauthorizedAccessException)
-            {
-                await ShowErrorDialog(null, "Not enough permissions to read files in selected folder.\n" +
-                                                       "Did you run the application as an administrator?");
-                return false;
-            }
-            catch (PathTooLongException e)
-            {
-                const string message = "Path or filename is longer than the system-defined maximum length.\n" +
-                                                          "Log files will not be deleted.\n" +
-                                                          "Skipping sending log files.";
-                await ShowErrorDialog(e, message);
-                return false;
-            }
-            catch (NotSupportedException e)
-            {
-                const string message = "Received unsupported file path.\n" +
-                                                          "Log files will not be deleted.\n" +
-                                                          "Skipping sending log files.";
-                await ShowErrorDialog(e, message);
-                return false;
-            }
-            catch (DirectoryNotFoundException e)
-            {
-                const string message = "Log file vanished before deleting!\n" +
-                                                          "Skipping sending log files.";
-                await ShowErrorDialog(e, message);
-                return false;
-            }
+                catch (PathTooLongException e)
+                {
+                    await ShowErrorDialog(e, "Specified path or file name exceed the system-defined maximum length.");
+                    return false;
+                }
+                catch (FileNotFoundException e)
+                {
+                    await ShowErrorDialog(e, "Log file vanished when trying to open!\n" +
+                                                     "Skipping sending log files.");
+                    return false;
+                }
+                catch (DirectoryNotFoundException e)
+                {
+                    const string message = "The directory where the log files should be located does not exist.\n" +
+                                                              "Skipping sending log files.";
+                    await ShowErrorDialog(e, message);
+                    return false;
+                }
+                catch (IOException e)
+                {
+                    const string message = "It was not possible to read log files from the specified directory.\n" +
+                                                              "Make sure reading from the specified location is allowed.";
+                    await ShowErrorDialog(e, message);
+                    return false;
+                }
+                catch (UnauthorizedAccessException)
+                {
+                    await ShowErrorDialog(null, "Not enough permissions to read log files in selected folder.\n" +
+                                                           "Did you run the application as an administrator?");
+                    return false;
+                }
+                catch (ArgumentException e)
+                {
+                    await ShowErrorDialog(e, "Could not create the correct path to the log folder.\n" +
+                                                     "Skipping sending log files.");
+                    return false;
+                }
+                catch (NotSupportedException e)
+                {
+                    await ShowErrorDialog(e, "Could not create the correct path to the log folder.\n" +
+                                                     "Skipping sending log files.");
+                    return false;
+                }
+                catch (InvalidCastException e)
+                {
+                    await ShowErrorDialog(e, "Program was not able to cast log specification into a supported string.\n" +
+                                                     "Skipping sending log files.");
+                    return false;
+                }
+                catch (IndexOutOfRangeException e)
+                {
+                    const string message = "Log file vanished while processing!\n" +
+                                                              "Skipping sending log files.";
+                    await ShowErrorDialog(e, message);
+                    return false;
+                }
 
-            return logFileObtainedSuccessfully;
+
+                try
+                {
+                    var additionalInfos = new NameValueCollection
+                    {
+                        { "dp4sn", Diagprog4Device.SerialNumber },
+                        { "UpdateVer", Diagprog4Device.SoftwareVersion.SoftwareVersionAsString },
+                        { "AppVer", "2.24.01.23" }
+                    };
+
+                    await ChangeProcessingMessage("Uploading log files to server and waiting for response...");
+                    serverResponse = FenvabexServerUploader.UploadLogFiles(preparedFiles, additionalInfos);
+                }
+                catch (WebException e)
+                {
+                    await ShowErrorDialog(e, "Server not responded in required time.\n" +
+                                                     "Skipping sending logs.\n" +
+                                                     "Please try again later.");
+                    return false;
+                }
+                catch (NotSupportedException e)
+                {
+                    await ShowErrorDialog(e, "Server rejected log data.\n" +
+                                                     "Skipping sending logs.\n" +
+                                                     "Please try again later.");
+                    return false;
+                }
+                catch (ArgumentException e)
+                {
+                    await ShowErrorDialog(e, "Not all neccesary informations were provided.\n" +
+                                                     "Skipping sending logs.\n" +
+                                                     "Please try again later.");
+                    return false;
+                }
+                catch (UriFormatException e)
+                {
+                    await ShowErrorDialog(e, "Requested server URL was invalid.\n" +
+                                                     "Skipping sending logs.\n" +
+                                                     "Please try again later.");
+                    return false;
+                }
+                catch (SecurityException e)
+                {
+                    await ShowErrorDialog(e, "Server rejected connection due to lack of required permissions.\n" +
+                                                     "Skipping sending logs.\n" +
+                                                     "Please try again later.");
+                    return false;
+                }
+                catch (IOException e)
+                {
+                    await ShowErrorDialog(e, "The file or directory is corrupt and unreadable and can not be uploaded.\n" +
+                                                    "Skipping sending logs.");
+                    return false;
+                }
+
+
+                try
+                {
+                    // Logs are deleted only when the decoded response contains "Done"; any other
+                    // response leaves every file on the card and counts as not sent.
+                    if (Encoding.UTF8.GetString(serverResponse).Contains("Done"))
+                    {
+                        foreach (DataUploadModel file in preparedFiles)
+                        {
+                            // The streams opened by File.OpenRead must be closed first; File.Delete
+                            // fails on a file that still has an open handle.
+                            file.Stream.Close();
+                        }
+
+                        foreach (string logFile in logFiles)
+                        {
+                            if (SharedResources.CancelOperationRequested)
+                            {
+                                SharedResources.CancelOperationRequested = false;
+                                // Cancelling here leaves the files already deleted gone and the rest
+                                // in place. The exception is not caught in this method and reaches the
+                                // handler in Send.
+                                throw new OperationCancelledByUserException();
+                            }
+
+                            // The length is read before the delete, since FileInfo cannot report it
+                            // afterwards. Adding it to FreeDiskSpace keeps the free-space check in
+                            // CreateNewestLogFile current.
+                            long fileLenght = new FileInfo(logFile).Length;
+                            File.Delete(logFile);
+
+                            Diagprog4Device.FreeDiskSpace += fileLenght;
+                        }
+                    }
+                    else
+                    {
+                        logFileObtainedSuccessfully = false;
+                    }
+                }
+                catch (ArgumentException e)
+                {
+                    const string message = "Invalid response from the server.\n" +
+                                                              "Log files will not be deleted.\n" +
+                                                              "Skipping sending log files.";
+                    await ShowErrorDialog(e, message);
+                    return false;
+                }
+                catch (SecurityException e)
+                {
+                    const string message = "Operating system blocked access to log files.\n" +
+                                                              "Log files will not be deleted.\n" +
+                                                              "Skipping sending log files.";
+                    await ShowErrorDialog(e, message);
+                    return false;
+                }
+                catch (UnauthorizedAccessException)
+                {
+                    await ShowErrorDialog(null, "Not enough permissions to read files in selected folder.\n" +
+                                                           "Did you run the application as an administrator?");
+                    return false;
+                }
+                catch (PathTooLongException e)
+                {
+                    const string message = "Path or filename is longer than the system-defined maximum length.\n" +
+                                                              "Log files will not be deleted.\n" +
+                                                              "Skipping sending log files.";
+                    await ShowErrorDialog(e, message);
+                    return false;
+                }
+                catch (NotSupportedException e)
+                {
+                    const string message = "Received unsupported file path.\n" +
+                                                              "Log files will not be deleted.\n" +
+                                                              "Skipping sending log files.";
+                    await ShowErrorDialog(e, message);
+                    return false;
+                }
+                catch (DirectoryNotFoundException e)
+                {
+                    const string message = "Log file vanished before deleting!\n" +
+                                                              "Skipping sending log files.";
+                    await ShowErrorDialog(e, message);
+                    return false;
+                }
+
+                return logFileObtainedSuccessfully;
+            }
+            finally
+            {
+                // Every way out closes the log files opened for the upload, so they can be
+                // deleted or sent again later.
+                foreach (DataUploadModel file in preparedFiles ?? Array.Empty<DataUploadModel>())
+                {
+                    file?.Stream.Close();
+                }
+            }
         }
 
 
@@ -593,9 +619,9 @@ namespace LorriTia.ViewModels
             try
             {
                 await ChangeProcessingMessage("Uploading activation data file and waiting for response...");
-                // Success here means only that the call did not throw; unlike the log upload, no
-                // response content is examined.
-                FenvabexServerUploader.UploadActivationFiles(filesToUpload, additionalInfos);
+                // As for the log upload, only a response containing "Done" counts as sent.
+                byte[] serverResponse = FenvabexServerUploader.UploadActivationFiles(filesToUpload, additionalInfos);
+                activationDataSentSuccesfully = Encoding.UTF8.GetString(serverResponse).Contains("Done");
             }
             catch (WebException e)
             {

@@ -29,7 +29,7 @@ namespace LorriTia.Wrappers
             {
                 dialogService.ShowDialog(
                     "ErrorDialogView",
-                    new DialogParameters($"errorMessage={errorMessage}"),
+                    new DialogParameters { { "errorMessage", errorMessage } },
                     result => { });
 
             }));
@@ -41,7 +41,7 @@ namespace LorriTia.Wrappers
             {
                 dialogService.ShowDialog(
                    "ConfirmDialogView",
-                   new DialogParameters($"message={messageToConfirm}"),
+                   new DialogParameters { { "message", messageToConfirm } },
                     result => { });
 
             }));
@@ -75,7 +75,7 @@ namespace LorriTia.Wrappers
             {
                 dialogService.ShowDialog(
                     "FenvabexMessageDialogView",
-                    new DialogParameters($"message={messageToConfirm}"),
+                    new DialogParameters { { "message", messageToConfirm } },
                     result => { });
 
             }));
@@ -90,7 +90,7 @@ namespace LorriTia.Wrappers
             {          
                 dialogService.ShowDialog(
                     "ConfirmCancelDialogView",
-                    new DialogParameters($"message={message}"),
+                    new DialogParameters { { "message", message } },
                     confirmCancelViewResult => { dialogResult = confirmCancelViewResult.Result; });
 
             }));

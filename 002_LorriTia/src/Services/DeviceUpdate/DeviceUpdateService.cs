@@ -36,6 +36,7 @@ namespace LorriTia.Services.DeviceUpdate
 
             HttpClient client = httpClientFactory.CreateClient("BaseHttpClient");
             var response = await client.GetAsync(compareDetailsURL + argumets);
+            response.EnsureSuccessStatusCode();
             var result = await response.Content.ReadAsAsync<UpdateDetailsCompareResultResponseModel>();
 
             return result.IsLatest == false;
@@ -175,8 +176,8 @@ namespace LorriTia.Services.DeviceUpdate
             {
                 string locationAndFileName = Path.Combine(Diagprog4Device.DriveLetter, activationFileName);
 
-                Diagprog4Device.FreeDiskSpace -= fileBytes.Length;
                 File.WriteAllBytes(locationAndFileName, fileBytes);
+                Diagprog4Device.FreeDiskSpace -= fileBytes.Length;
             }
             catch (IOException) // file locked/not available
             {

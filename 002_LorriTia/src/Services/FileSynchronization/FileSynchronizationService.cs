@@ -137,7 +137,7 @@ namespace LorriTia.Services.FileSynchronization
             HttpClient client = httpClientFactory.CreateClient("BaseHttpClient");
             string stringFromWeb = await client.GetStringAsync("http://downloads.example/diagprog/AdditionalVirtualFiles.txt");
 
-            var lines = stringFromWeb.Split('\n');
+            var lines = stringFromWeb.Split('\n', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries);
 
             foreach (string line in lines)
             {
