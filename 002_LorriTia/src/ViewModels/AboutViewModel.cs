@@ -121,8 +121,8 @@ namespace LorriTia.ViewModels
             }
             catch (Exception e)
             {
-                var versionOfThisFunction = "2.24.01.23";
-                logService.StoreExceptionDetails(e, versionOfThisFunction);
+                var managerVersion = "2.24.01.23";
+                logService.StoreExceptionDetails(e, managerVersion);
             }
 
             // The view is removed even when storing acceptance failed. Region changes go through

@@ -109,11 +109,11 @@ namespace LorriTia.ViewModels
                 copyToClipBoardButtonContentChangingActive = true;
                 // Not awaited: the handler returns at once and the label is restored about 1000 ms
                 // later.
-                Task.Delay(1000).ContinueWith(t => RestoreRequestCopyToClipBoardButtonConten());
+                Task.Delay(1000).ContinueWith(t => RestoreRequestCopyToClipBoardButtonContent());
             }
         }
 
-        private void RestoreRequestCopyToClipBoardButtonConten()
+        private void RestoreRequestCopyToClipBoardButtonContent()
         {
             RequestCopyToClipBoardButtonContent = "Copy to clipboard";
             // Cleared after the label is restored so the next click can schedule a new restore.

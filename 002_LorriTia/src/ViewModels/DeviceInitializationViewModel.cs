@@ -441,8 +441,8 @@ namespace LorriTia.ViewModels
                     byte language = Diagprog4Device.Language;
                     ushort serverMessagesCounter = Diagprog4Device.ServerMessagesCounter;
                     string deviceSoftwareVersion = Diagprog4Device.SoftwareVersion.SoftwareVersionAsString;
-                    string wrapperVersion = "2.24.01.23";
-                    string responseString = await FenvabexServerDownloader.DownloadServerMessages(serialNumber, language, serverMessagesCounter, deviceSoftwareVersion, wrapperVersion).ConfigureAwait(true);
+                    string managerVersion = "2.24.01.23";
+                    string responseString = await FenvabexServerDownloader.DownloadServerMessages(serialNumber, language, serverMessagesCounter, deviceSoftwareVersion, managerVersion).ConfigureAwait(true);
                     Diagprog4Device.ServerMessage = JsonConvert.DeserializeObject<ServerMessagesResponseModel>(responseString);
                 }
                 catch (Exception) { }
@@ -460,7 +460,7 @@ namespace LorriTia.ViewModels
                         // Header, body and footer are joined with no separator, so any spacing
                         // must come from the server text.
                         string finalMessage = message.Header + message.Body + message.Footer;
-                        await wrappedDialogService.ShowNewFenvaBexMessageDialog(finalMessage).ConfigureAwait(continueOnCapturedContext: true);
+                        await wrappedDialogService.ShowNewFenvabexMessageDialog(finalMessage).ConfigureAwait(continueOnCapturedContext: true);
                         
                     }
 
@@ -538,10 +538,10 @@ namespace LorriTia.ViewModels
 
                     // The view is matched by its type name via ToString(). SingleOrDefault throws
                     // if ContentRegion ever holds two such views.
-                    object regionViewRoomToRemove = regionManager.Regions["ContentRegion"].Views.Where(t => t.ToString().Contains("DeviceInitializationView")).SingleOrDefault();
-                    if (regionViewRoomToRemove != null)
+                    object viewToRemove = regionManager.Regions["ContentRegion"].Views.Where(t => t.ToString().Contains("DeviceInitializationView")).SingleOrDefault();
+                    if (viewToRemove != null)
                     {
-                        regionManager.Regions["ContentRegion"].Remove(regionViewRoomToRemove);
+                        regionManager.Regions["ContentRegion"].Remove(viewToRemove);
                     }
 
                 }));

@@ -15,7 +15,6 @@ using System.Net.Http;
 using System.Threading.Tasks;
 using System.Windows;
 using IOException = System.IO.IOException;
-using PLATFORM = LorriTia.PlatformDiagprog4Device;
         
 namespace LorriTia.ViewModels
 {
@@ -378,8 +377,8 @@ namespace LorriTia.ViewModels
                         {
                             // Close comes before Dispose. A failure in either is reported but does
                             // not stop the view from closing.
-                            PLATFORM.DeviceDirectHandler.CloseDevice();
-                            PLATFORM.DeviceDirectHandler.Dispose();
+                            PlatformDiagprog4Device.DeviceDirectHandler.CloseDevice();
+                            PlatformDiagprog4Device.DeviceDirectHandler.Dispose();
                         }
                         catch (Exception ex)
                         {

@@ -878,8 +878,8 @@ namespace LorriTia.ViewModels
             }
 
             await ChangeProcessingMessage("Files prepared. Waiting for confirmation from the server...");
-            var activeFlasherVersion = "2.24.01.23";
-            await FenvabexServerUploader.UploadBSIAndFlashFiles(filesPathToUpload, activeFlasherVersion);
+            var managerVersion = "2.24.01.23";
+            await FenvabexServerUploader.UploadBSIAndFlashFiles(filesPathToUpload, managerVersion);
         }
 
         private static bool IsFileAliased(string fileName)

@@ -20,7 +20,7 @@ namespace LorriTia.ViewModels
         private string sendAllDataButtonImageSource;
         private string memoryDataButtonImageSource;
         private string registerDeviceButtonImageSource;
-        private string deviceDetailsDeviceButtonImageSource;
+        private string deviceDetailsButtonImageSource;
         private string softwareInfoButtonImageSource;
         private string xRedBlackImageSource;
         private string logoBWImageSource;
@@ -116,7 +116,7 @@ namespace LorriTia.ViewModels
         { get => registerDeviceButtonImageSource; set => SetProperty(ref registerDeviceButtonImageSource, value); }
 
         public string DeviceDetailsButtonImageSource
-        { get => deviceDetailsDeviceButtonImageSource; set => SetProperty(ref deviceDetailsDeviceButtonImageSource, value); }
+        { get => deviceDetailsButtonImageSource; set => SetProperty(ref deviceDetailsButtonImageSource, value); }
 
         public string SoftwareInfoButtonImageSource
         { get => softwareInfoButtonImageSource; set => SetProperty(ref softwareInfoButtonImageSource, value); }

@@ -60,7 +60,7 @@ namespace LorriTia.ViewModels
             this.logService = logService;
             this.repairService = repairService;
 
-            CancelSendingDataCommand = new DelegateCommand(async () => await HandleCancelCancelSendingData());
+            CancelSendingDataCommand = new DelegateCommand(async () => await HandleCancelSendingData());
         }
 
 
@@ -95,7 +95,7 @@ namespace LorriTia.ViewModels
 
 
 
-        private async Task HandleCancelCancelSendingData()
+        private async Task HandleCancelSendingData()
         {
             await Application.Current.Dispatcher.BeginInvoke((Action)(() =>
             {
@@ -251,13 +251,13 @@ namespace LorriTia.ViewModels
                 // The view is matched through ToString, which by default returns the type's full
                 // name. At most one matching view may be in the region, since SingleOrDefault
                 // throws on two.
-                var regionTobeRemoved = regionManager.Regions["ContentRegion"]
+                var viewToRemove = regionManager.Regions["ContentRegion"]
                                                      .Views
                                                      .Where(v => v.ToString().Contains("SupportDataSendingView"))
                                                      .SingleOrDefault();
-                if (regionTobeRemoved != null)
+                if (viewToRemove != null)
                 {
-                    regionManager.Regions["ContentRegion"].Remove(regionTobeRemoved);
+                    regionManager.Regions["ContentRegion"].Remove(viewToRemove);
                 }
             }));
         }

@@ -69,7 +69,7 @@ namespace LorriTia.Wrappers
             }));
         }
 
-        public async Task ShowNewFenvaBexMessageDialog(string messageToConfirm)
+        public async Task ShowNewFenvabexMessageDialog(string messageToConfirm)
         {
             await Application.Current.Dispatcher.BeginInvoke(new Action(() =>
             {

@@ -152,11 +152,11 @@ namespace LorriTia.Services.FileSynchronization
 
         public async Task<List<ActivationMaskModel>> FillActivationMasksDetailsFromServerData()
         {
-            string fileListFileName = "\\activations.dat";
-            string fileListDataPath = Diagprog4Device.DriveLetter + "\\SW_FILES" + fileListFileName;
-            byte[] deleteListDataFromTheServer = await GetActivationMaskDataFromTheServer();
+            string activationsFileName = "\\activations.dat";
+            string activationsDataPath = Diagprog4Device.DriveLetter + "\\SW_FILES" + activationsFileName;
+            byte[] activationsDataFromTheServer = await GetActivationMaskDataFromTheServer();
 
-            if (deleteListDataFromTheServer.Length == 0)
+            if (activationsDataFromTheServer.Length == 0)
             {
                 throw new EmptyResponseException();
             }
@@ -168,12 +168,12 @@ namespace LorriTia.Services.FileSynchronization
 
             try
             {
-                File.WriteAllBytes(fileListDataPath, deleteListDataFromTheServer);
-                Diagprog4Device.FreeDiskSpace -= deleteListDataFromTheServer.Length;
+                File.WriteAllBytes(activationsDataPath, activationsDataFromTheServer);
+                Diagprog4Device.FreeDiskSpace -= activationsDataFromTheServer.Length;
             }
             catch (IOException) // file locked/not available
             {
-                if (File.Exists(fileListDataPath))
+                if (File.Exists(activationsDataPath))
                 {
                     string message = "Error occured while saving 'activations.dat'. File is used by other process." + "\n" + "Would you like to continue without saving it?";
                     ButtonResult ignoreSavingResult = await wrappedDialogService.ShowConfirmCancelDialog(message);
@@ -189,7 +189,7 @@ namespace LorriTia.Services.FileSynchronization
                 }
             }
 
-            string[] activationsInfoLines = File.ReadAllLines(fileListDataPath);
+            string[] activationsInfoLines = File.ReadAllLines(activationsDataPath);
             List<ActivationMaskModel> activationMasksDetails = new();
 
             foreach (string line in activationsInfoLines)
