@@ -35,7 +35,7 @@ namespace LorriTia
             // A command the device answers by restarting gets no reply to read.
             if (!isWaitingForResponse)
             {
-                await DeviceDirectHandler.WriteReportAsync(hidSendReport, 10000);
+                await DeviceDirectHandler.WriteReportAsync(hidSendReport, AppConsts.HIDTimeoutInSeconds * 1000);
                 return new byte[0];
             }
 
@@ -45,13 +45,13 @@ namespace LorriTia
             bool isReadReportValid;
             do
             {
-                var timeoutMilliseconds = 10000;
+                var timeoutMilliseconds = AppConsts.HIDTimeoutInSeconds * 1000;
 
                 // Each exchange is a write followed by a read. A mismatched reply resends the same
                 // report.
                 await DeviceDirectHandler.WriteReportAsync(hidSendReport, timeoutMilliseconds);
 
-                await Task.Delay(TimeSpan.FromSeconds(0.25));
+                await Task.Delay(TimeSpan.FromSeconds(AppConsts.HIDDelayBetweenWriteAndReadInSeconds));
 
                 hidReadReport = await DeviceDirectHandler.ReadReportAsync(timeoutMilliseconds);
 

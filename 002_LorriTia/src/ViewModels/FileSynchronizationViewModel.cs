@@ -922,9 +922,8 @@ namespace LorriTia.ViewModels
                     throw new DeviceNotFoundException();
                 }
 
-                // 160 × 1024 = 163,840 bytes. The check runs before each file and does not depend
-                // on that file's size.
-                if (Diagprog4Device.FreeDiskSpace < 163_840)    // 160kB space needed for file synchronization
+                // The check runs before each file and does not depend on that file's size.
+                if (Diagprog4Device.FreeDiskSpace < AppConsts.MinimumFreeDiskSpaceInBytes)    // 160kB space needed for file synchronization
                 {
                     throw new InsufficientDiskSpaceException();
                 }
@@ -949,7 +948,7 @@ namespace LorriTia.ViewModels
                     // Try to download data one more time
                     try
                     {
-                        await Task.Delay(TimeSpan.FromSeconds(1)); // wait one second
+                        await Task.Delay(TimeSpan.FromSeconds(AppConsts.ReconnectionTimeInSeconds)); // wait one second
                         data = await httpClient.GetByteArrayAsync(new Uri(programToDownload.ServerUrl));
                     }
                     catch (Exception)

@@ -410,7 +410,7 @@ public class RegistrationViewModel : BindableBase, INavigationAware
         for (int i = 0; i < registrationBuffer.Length; i += 16)
         {
             hidCommand.Data = new byte[60];
-            hidCommand.Command = 46;
+            hidCommand.Command = (byte)DiagProdCommand.WRITE_MEMORY_BLOCK;
 
             ushort counter;
 
@@ -433,16 +433,16 @@ public class RegistrationViewModel : BindableBase, INavigationAware
                 }
             }
 
-            hidCommand.Parameter = (ushort)(0xF193 + parameter++);
+            hidCommand.Parameter = (ushort)(DiagProdCommandParameter.REGISTRATION_DATA + parameter++);
             hidCommand.DataCounter = (byte)counter;
 
             byte[] response = await PlatformDiagprog4Device.ReadHidReport(hidCommand, false);
             Array.Clear(response, 0, response.Length);
         }
 
-        hidCommand.Command = 46;
+        hidCommand.Command = (byte)DiagProdCommand.WRITE_MEMORY_BLOCK;
         // Save registration CRC32 and its length in 16 byte buffer.
-        hidCommand.Parameter = 0xF19F;
+        hidCommand.Parameter = (ushort)DiagProdCommandParameter.REGISTRATION_CHECKSUM;
         hidCommand.Data = new byte[60];
         hidCommand.Data[0] = (byte)registrationBuffer.Length;
         Array.Copy(crc, 0, hidCommand.Data, 1, 4);

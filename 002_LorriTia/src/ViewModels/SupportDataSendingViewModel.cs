@@ -674,7 +674,7 @@ namespace LorriTia.ViewModels
             var limits = Diagprog4Device.ProgramLimits;
             var limitArray = new byte[4];
             var bytes = new byte[16];
-            bytes[0] = byte.Parse("1");
+            bytes[0] = byte.Parse(AppConsts.SupportDataFileVersion);
 
             // Packs the low three bytes of UserSerialNumber into bytes 1..3 in big-endian order.
             // On little-endian hardware such as x86 and x64, 0x00123456 gives 56 34 12 00. The
@@ -713,10 +713,10 @@ namespace LorriTia.ViewModels
 
         private async Task CreateNewestLogFile()
         {
-            // 163840 bytes is 160 KiB. Below that the sequence stops with an error instead of
-            // asking the device to write more logs. The check applies only while the device
-            // reports initialized.
-            if (Diagprog4Device.IsInitialized && Diagprog4Device.FreeDiskSpace < 163840)
+            // Below the minimum free space the sequence stops with an error instead of asking the
+            // device to write more logs. The check applies only while the device reports
+            // initialized.
+            if (Diagprog4Device.IsInitialized && Diagprog4Device.FreeDiskSpace < AppConsts.MinimumFreeDiskSpaceInBytes)
             {
                 throw new InsufficientDiskSpaceException();
             }

@@ -44,7 +44,7 @@ namespace LorriTia.Services.DeviceUpdate
 
         public async Task DownloadUpdateToDevice()
         {
-            if (Diagprog4Device.IsInitialized && Diagprog4Device.FreeDiskSpace < 160 * 1024)
+            if (Diagprog4Device.IsInitialized && Diagprog4Device.FreeDiskSpace < AppConsts.MinimumFreeDiskSpaceInBytes)
             {
                 throw new InsufficientDiskSpaceException();
             }
@@ -102,8 +102,8 @@ namespace LorriTia.Services.DeviceUpdate
             (
                 new HidCommandModel()
                 {
-                    Command = 17,
-                    Parameter = 2,
+                    Command = (byte)DiagProdCommand.UPDATE_AND_RESTART,
+                    Parameter = (ushort)DiagProdCommandParameter.APPLY_UPDATE_AND_RESTART,
                     DataCounter = 0
                 },
                 isWaitingForResponse: false
@@ -112,7 +112,7 @@ namespace LorriTia.Services.DeviceUpdate
 
         public async Task DownloadDeviceActivationFile()
         {
-            if (Diagprog4Device.IsInitialized && Diagprog4Device.FreeDiskSpace < 160 * 1024)
+            if (Diagprog4Device.IsInitialized && Diagprog4Device.FreeDiskSpace < AppConsts.MinimumFreeDiskSpaceInBytes)
             {
                 throw new InsufficientDiskSpaceException();
             }
@@ -163,7 +163,7 @@ namespace LorriTia.Services.DeviceUpdate
             }
             catch (Exception e) when (e is HttpRequestException || e is TaskCanceledException || e is OperationCanceledException)
             {
-                await Task.Delay(TimeSpan.FromSeconds(1));
+                await Task.Delay(TimeSpan.FromSeconds(AppConsts.ReconnectionTimeInSeconds));
                 fileBytes = await client.GetByteArrayAsync(uriToTheUpdateDppFile);
             }
 
@@ -237,12 +237,12 @@ namespace LorriTia.Services.DeviceUpdate
             {
                 try
                 {
-                    await Task.Delay(TimeSpan.FromSeconds(1));
+                    await Task.Delay(TimeSpan.FromSeconds(AppConsts.ReconnectionTimeInSeconds));
                     updateFileFromTheServer = await client.GetByteArrayAsync(new Uri("http://downloads.example/diagprog/update.dpu"));
                 }
                 catch (Exception)
                 {
-                    await Task.Delay(TimeSpan.FromSeconds(1));
+                    await Task.Delay(TimeSpan.FromSeconds(AppConsts.ReconnectionTimeInSeconds));
                     updateFileFromTheServer = await client.GetByteArrayAsync(new Uri("http://portal.example/admin/import/update.dpu"));
                 }
             }

@@ -38,7 +38,7 @@ namespace LorriTia.Services.FileSynchronization
             deviceSoftwareVersionNumber += Diagprog4Device.SoftwareVersion.Minor * 256;
             deviceSoftwareVersionNumber += Diagprog4Device.SoftwareVersion.Release;
 
-            return deviceSoftwareVersionNumber > 3329;
+            return deviceSoftwareVersionNumber > AppConsts.SupportedVersionForFilesSynchronization;
         }
 
         public void CreateBackupFiles()
@@ -71,7 +71,7 @@ namespace LorriTia.Services.FileSynchronization
                 throw new EmptyResponseException();
             }
 
-            if (Diagprog4Device.IsInitialized && Diagprog4Device.FreeDiskSpace < 160 * 1024)
+            if (Diagprog4Device.IsInitialized && Diagprog4Device.FreeDiskSpace < AppConsts.MinimumFreeDiskSpaceInBytes)
             {
                 throw new InsufficientDiskSpaceException();
             }
@@ -161,7 +161,7 @@ namespace LorriTia.Services.FileSynchronization
                 throw new EmptyResponseException();
             }
 
-            if (Diagprog4Device.IsInitialized && Diagprog4Device.FreeDiskSpace < 160 * 1024)
+            if (Diagprog4Device.IsInitialized && Diagprog4Device.FreeDiskSpace < AppConsts.MinimumFreeDiskSpaceInBytes)
             {
                 throw new InsufficientDiskSpaceException();
             }
@@ -222,7 +222,7 @@ namespace LorriTia.Services.FileSynchronization
                 throw new EmptyResponseException();
             }
 
-            if (Diagprog4Device.IsInitialized && Diagprog4Device.FreeDiskSpace < 160 * 1024)
+            if (Diagprog4Device.IsInitialized && Diagprog4Device.FreeDiskSpace < AppConsts.MinimumFreeDiskSpaceInBytes)
             {
                 throw new InsufficientDiskSpaceException();
             }
@@ -286,7 +286,7 @@ namespace LorriTia.Services.FileSynchronization
                 return;
             }
 
-            if (Diagprog4Device.IsInitialized && Diagprog4Device.FreeDiskSpace < 160 * 1024)
+            if (Diagprog4Device.IsInitialized && Diagprog4Device.FreeDiskSpace < AppConsts.MinimumFreeDiskSpaceInBytes)
             {
                 throw new InsufficientDiskSpaceException();
             }
@@ -310,7 +310,7 @@ namespace LorriTia.Services.FileSynchronization
                 return;
             }
 
-            if (Diagprog4Device.IsInitialized && Diagprog4Device.FreeDiskSpace < 160 * 1024)
+            if (Diagprog4Device.IsInitialized && Diagprog4Device.FreeDiskSpace < AppConsts.MinimumFreeDiskSpaceInBytes)
             {
                 throw new InsufficientDiskSpaceException();
             }
@@ -334,7 +334,7 @@ namespace LorriTia.Services.FileSynchronization
                 return;
             }
 
-            if (Diagprog4Device.IsInitialized && Diagprog4Device.FreeDiskSpace < 160 * 1024)
+            if (Diagprog4Device.IsInitialized && Diagprog4Device.FreeDiskSpace < AppConsts.MinimumFreeDiskSpaceInBytes)
             {
                 throw new InsufficientDiskSpaceException();
             }
@@ -358,7 +358,7 @@ namespace LorriTia.Services.FileSynchronization
                 return;
             }
 
-            if (Diagprog4Device.IsInitialized && Diagprog4Device.FreeDiskSpace < 160 * 1024)
+            if (Diagprog4Device.IsInitialized && Diagprog4Device.FreeDiskSpace < AppConsts.MinimumFreeDiskSpaceInBytes)
             {
                 throw new InsufficientDiskSpaceException();
             }
@@ -392,7 +392,7 @@ namespace LorriTia.Services.FileSynchronization
                 return;
             }
 
-            if (Diagprog4Device.IsInitialized && Diagprog4Device.FreeDiskSpace < 160 * 1024)
+            if (Diagprog4Device.IsInitialized && Diagprog4Device.FreeDiskSpace < AppConsts.MinimumFreeDiskSpaceInBytes)
             {
                 throw new InsufficientDiskSpaceException();
             }
@@ -426,7 +426,7 @@ namespace LorriTia.Services.FileSynchronization
                 return;
             }
 
-            if (Diagprog4Device.IsInitialized && Diagprog4Device.FreeDiskSpace < 160 * 1024)
+            if (Diagprog4Device.IsInitialized && Diagprog4Device.FreeDiskSpace < AppConsts.MinimumFreeDiskSpaceInBytes)
             {
                 throw new InsufficientDiskSpaceException();
             }
