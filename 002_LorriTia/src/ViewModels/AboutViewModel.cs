@@ -131,11 +131,11 @@ namespace LorriTia.ViewModels
             {
                 // Views are matched by the text of their type name. SingleOrDefault throws if more
                 // than one matching view is in the region.
-                var viewToRequestClose = regionManager.Regions["ContentRegion"].
+                var viewToRequestClose = regionManager.Regions[RegionNames.ContentRegion].
                     Views.Where(t => t != null && t.ToString().Contains(nameof(LorriTia.Views.AboutView))).SingleOrDefault();
 
                 if (viewToRequestClose != null)
-                    regionManager.Regions["ContentRegion"].Remove(viewToRequestClose);
+                    regionManager.Regions[RegionNames.ContentRegion].Remove(viewToRequestClose);
                 return;
             }));
         }

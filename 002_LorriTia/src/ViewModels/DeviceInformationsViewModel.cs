@@ -84,11 +84,11 @@ namespace LorriTia.ViewModels
         {
             await Application.Current.Dispatcher.BeginInvoke(new Action(() =>
             {
-                var viewToRequestClose = regionManager.Regions["ContentRegion"].
+                var viewToRequestClose = regionManager.Regions[RegionNames.ContentRegion].
                     Views.Where(t => t.ToString().Contains(nameof(LorriTia.Views.DeviceInformationsView))).SingleOrDefault();
 
                 if (viewToRequestClose != null)
-                    regionManager.Regions["ContentRegion"].Remove(viewToRequestClose);
+                    regionManager.Regions[RegionNames.ContentRegion].Remove(viewToRequestClose);
             }));
         }
 

@@ -538,10 +538,10 @@ namespace LorriTia.ViewModels
 
                     // The view is matched by its type name via ToString(). SingleOrDefault throws
                     // if ContentRegion ever holds two such views.
-                    object viewToRemove = regionManager.Regions["ContentRegion"].Views.Where(t => t.ToString().Contains("DeviceInitializationView")).SingleOrDefault();
+                    object viewToRemove = regionManager.Regions[RegionNames.ContentRegion].Views.Where(t => t.ToString().Contains("DeviceInitializationView")).SingleOrDefault();
                     if (viewToRemove != null)
                     {
-                        regionManager.Regions["ContentRegion"].Remove(viewToRemove);
+                        regionManager.Regions[RegionNames.ContentRegion].Remove(viewToRemove);
                     }
 
                 }));

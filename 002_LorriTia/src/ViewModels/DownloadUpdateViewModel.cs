@@ -455,11 +455,11 @@ namespace LorriTia.ViewModels
             {
                 // The view is matched by its ToString text. SingleOrDefault returns null when
                 // nothing matches and throws if more than one view matches.
-                object? viewToRemove = regionManager.Regions["ContentRegion"].Views.Where(t => t.ToString().Contains("DownloadUpdateView")).SingleOrDefault();
+                object? viewToRemove = regionManager.Regions[RegionNames.ContentRegion].Views.Where(t => t.ToString().Contains("DownloadUpdateView")).SingleOrDefault();
 
                 if (viewToRemove != null)
                 {
-                    regionManager.Regions["ContentRegion"].Remove(viewToRemove);
+                    regionManager.Regions[RegionNames.ContentRegion].Remove(viewToRemove);
                 }
             });
         }
@@ -472,7 +472,7 @@ namespace LorriTia.ViewModels
 
             await Application.Current.Dispatcher.BeginInvoke(() =>
             {
-                regionManager.RequestNavigate("ContentRegion", "DeviceInitializationView", navigationParams);
+                regionManager.RequestNavigate(RegionNames.ContentRegion, "DeviceInitializationView", navigationParams);
             });
         }
 

@@ -138,7 +138,7 @@ namespace LorriTia.ViewModels
 
                         if(dialogResult == ButtonResult.OK)
                         {
-                            regionManager.RequestNavigate("ContentRegion", "DownloadUpdateView");
+                            regionManager.RequestNavigate(RegionNames.ContentRegion, "DownloadUpdateView");
                         }
                     }
 
@@ -735,10 +735,10 @@ namespace LorriTia.ViewModels
                 // The view is found by its ToString, which by default is the type name.
                 // SingleOrDefault throws if more than one view matches. It gives null when the
                 // view has already left the region.
-                object fileSynchronizationView = regionManager.Regions["ContentRegion"].Views.Where(t => t.ToString().Contains("FileSynchronizationView")).SingleOrDefault();
+                object fileSynchronizationView = regionManager.Regions[RegionNames.ContentRegion].Views.Where(t => t.ToString().Contains("FileSynchronizationView")).SingleOrDefault();
                 if (fileSynchronizationView != null)
                 {
-                    regionManager.Regions["ContentRegion"].Remove(fileSynchronizationView);
+                    regionManager.Regions[RegionNames.ContentRegion].Remove(fileSynchronizationView);
                 }
             }));
         }
@@ -750,7 +750,7 @@ namespace LorriTia.ViewModels
 
             await Application.Current.Dispatcher.BeginInvoke(new Action(() =>
             {
-                this.regionManager.RequestNavigate("ContentRegion", "DeviceInitializationView", navigationParams);
+                this.regionManager.RequestNavigate(RegionNames.ContentRegion, "DeviceInitializationView", navigationParams);
             }));
         }
 
@@ -906,7 +906,7 @@ namespace LorriTia.ViewModels
             // size of each written file.
             Diagprog4Device.RecalculateFreeDiskSpace();
 
-            HttpClient httpClient = httpClientFactory.CreateClient("BaseHttpClient");
+            HttpClient httpClient = httpClientFactory.CreateClient(AppConsts.HttpClientName);
 
             foreach (var programToDownload in programsToDownload)
             {

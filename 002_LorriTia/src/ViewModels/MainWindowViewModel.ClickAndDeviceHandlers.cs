@@ -2,6 +2,7 @@ using Common;
 using Common.Enums;
 using Common.Exceptions;
 using Common.Services;
+using Common.StaticResources;
 using LorriTia.Wrappers;
 using HidLibrary;
 using Prism.Commands;
@@ -26,11 +27,11 @@ namespace LorriTia.ViewModels
 
         private void HandleDisconnectButtonMouseLeave() => DescriptionLabelContent = string.Empty;
 
-        private void HandleDisconnectButtonMouseEnter() => DescriptionLabelContent = "Use this option to close connection with device.";
+        private void HandleDisconnectButtonMouseEnter() => DescriptionLabelContent = StringDescriptions.DisconnectButtonDescription;
 
         private void HandleConnectButtonMouseLeave() => DescriptionLabelContent = string.Empty;
 
-        private void HandleConnectButtonMouseEnter() => DescriptionLabelContent = "Use this option to automatically find DiagProg4 device and connect to it.";
+        private void HandleConnectButtonMouseEnter() => DescriptionLabelContent = StringDescriptions.ConnectButtonDescription;
 
         #endregion
 
@@ -46,7 +47,7 @@ namespace LorriTia.ViewModels
 
             if (Diagprog4Device.IsInitialized)
             {                
-                regionManager.RequestNavigate("ContentRegion", "DownloadUpdateView");
+                regionManager.RequestNavigate(RegionNames.ContentRegion, "DownloadUpdateView");
             }
         }
 
@@ -60,7 +61,7 @@ namespace LorriTia.ViewModels
 
             if (Diagprog4Device.IsInitialized)
             {               
-                regionManager.RequestNavigate("ContentRegion", "FileSynchronizationView");
+                regionManager.RequestNavigate(RegionNames.ContentRegion, "FileSynchronizationView");
             }
         }
 
@@ -74,7 +75,7 @@ namespace LorriTia.ViewModels
 
             if (Diagprog4Device.IsInitialized)
             {
-                regionManager.RequestNavigate("ContentRegion", "SupportDataSendingView");
+                regionManager.RequestNavigate(RegionNames.ContentRegion, "SupportDataSendingView");
             }
         }
 
@@ -129,7 +130,7 @@ namespace LorriTia.ViewModels
                 return;
             }
 
-            regionManager.RequestNavigate("ContentRegion", "RegistrationView");
+            regionManager.RequestNavigate(RegionNames.ContentRegion, "RegistrationView");
         }
 
         private async Task HandleShowDeviceInformationsButtonClicked()
@@ -142,11 +143,11 @@ namespace LorriTia.ViewModels
 
             if (Diagprog4Device.IsInitialized)
             {
-                regionManager.RequestNavigate("ContentRegion", "DeviceInformationsView");
+                regionManager.RequestNavigate(RegionNames.ContentRegion, "DeviceInformationsView");
             }
         }
 
-        private void HandleShowSoftwareInformationsButtonClicked() => regionManager.RequestNavigate("ContentRegion", "AboutView");
+        private void HandleShowSoftwareInformationsButtonClicked() => regionManager.RequestNavigate(RegionNames.ContentRegion, "AboutView");
         
         private async Task HandleConnectButtonClicked()
         {
@@ -190,7 +191,7 @@ namespace LorriTia.ViewModels
 
             await System.Windows.Application.Current.Dispatcher.BeginInvoke(() =>
             {
-                regionManager.RequestNavigate("ContentRegion", "DeviceInitializationView", navigationParams);
+                regionManager.RequestNavigate(RegionNames.ContentRegion, "DeviceInitializationView", navigationParams);
             });
         }
 
@@ -207,7 +208,7 @@ namespace LorriTia.ViewModels
         {
             try
             {
-                var httpClient = httpClientFactory.CreateClient("BaseHttpClient");
+                var httpClient = httpClientFactory.CreateClient(AppConsts.HttpClientName);
 
                 string responseString = await httpClient.GetStringAsync("http://updates.example/diagprog/DP4/version");
 

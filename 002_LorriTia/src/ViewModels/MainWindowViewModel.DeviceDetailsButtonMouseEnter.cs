@@ -1,3 +1,4 @@
+using Common.StaticResources;
 using System.IO.Compression;
 using System.Windows;
 using System.Windows.Forms;
@@ -20,7 +21,7 @@ namespace LorriTia.ViewModels
         /// </summary>
         private void HandleDeviceDetailsButtonMouseEnter()
         {
-            DescriptionLabelContent = "Use this option to view device details.";
+            DescriptionLabelContent = StringDescriptions.DeviceDetailsButtonDescription;
             DeviceDetailsButtonImageSource = Resources.DeviceDetailsButtonHoverImage;
         }
     }

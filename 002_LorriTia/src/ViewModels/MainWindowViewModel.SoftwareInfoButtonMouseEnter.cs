@@ -4,6 +4,7 @@ using Prism.Regions;
 using Prism.Services.Dialogs;
 using System.Windows;
 using Common;
+using Common.StaticResources;
 using System.Runtime;
 using System.Windows.Threading;
 using System.Net.Http;
@@ -20,7 +21,7 @@ namespace LorriTia.ViewModels
         /// </summary>
         private void HandleSoftwareInfoButtonMouseEnter()
         {
-            DescriptionLabelContent = "Use this option to view information about this software.";
+            DescriptionLabelContent = StringDescriptions.SoftwareInfoButtonDescription;
             SoftwareInfoButtonImageSource = Resources.SoftwareInfoColoured;
         }
         #endregion

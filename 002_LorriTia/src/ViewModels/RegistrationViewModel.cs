@@ -145,11 +145,11 @@ public class RegistrationViewModel : BindableBase, INavigationAware
     {
         await Application.Current.Dispatcher.BeginInvoke(new Action(() =>
         {
-            object registrationView = regionManager.Regions["ContentRegion"].Views.Where(t => t.ToString().Contains("RegistrationView")).SingleOrDefault();
+            object registrationView = regionManager.Regions[RegionNames.ContentRegion].Views.Where(t => t.ToString().Contains("RegistrationView")).SingleOrDefault();
 
             if (registrationView is not null)
             {
-                regionManager.Regions["ContentRegion"].Remove(registrationView);
+                regionManager.Regions[RegionNames.ContentRegion].Remove(registrationView);
             }
         }));
     }
@@ -334,7 +334,7 @@ public class RegistrationViewModel : BindableBase, INavigationAware
 
         using (CustomWebClient client = new CustomWebClient())
         {
-            Uri address = new Uri("http://203.0.113.10/diagprog/php/dp4_registration.php");
+            Uri address = new Uri(AppConsts.DP4PHPRegistrationURL);
             NameValueCollection values = new NameValueCollection()
             {
                 { "dp4sn", Diagprog4Device.SerialNumber },

@@ -251,13 +251,13 @@ namespace LorriTia.ViewModels
                 // The view is matched through ToString, which by default returns the type's full
                 // name. At most one matching view may be in the region, since SingleOrDefault
                 // throws on two.
-                var viewToRemove = regionManager.Regions["ContentRegion"]
+                var viewToRemove = regionManager.Regions[RegionNames.ContentRegion]
                                                      .Views
                                                      .Where(v => v.ToString().Contains("SupportDataSendingView"))
                                                      .SingleOrDefault();
                 if (viewToRemove != null)
                 {
-                    regionManager.Regions["ContentRegion"].Remove(viewToRemove);
+                    regionManager.Regions[RegionNames.ContentRegion].Remove(viewToRemove);
                 }
             }));
         }
@@ -275,7 +275,7 @@ namespace LorriTia.ViewModels
 
             await Application.Current.Dispatcher.BeginInvoke((Action)(() =>
             {
-                regionManager.RequestNavigate("ContentRegion", "DeviceInitializationView", navigationParams);
+                regionManager.RequestNavigate(RegionNames.ContentRegion, "DeviceInitializationView", navigationParams);
             }));
         }
 

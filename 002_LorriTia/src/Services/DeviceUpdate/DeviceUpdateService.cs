@@ -31,10 +31,10 @@ namespace LorriTia.Services.DeviceUpdate
 
         public async Task<bool> DeviceCanBeUpdated(string serialNumber, VersionUpdateModel deviceVersion)
         {
-            string compareDetailsURL = "http://203.0.113.10:15001/files/compare/updateDetails";
+            string compareDetailsURL = AppConsts.DP4UpdateComparerBaseURL;
             string argumets = $"?dp4sn={serialNumber}&version={deviceVersion.Major}.{deviceVersion.Minor}&release={deviceVersion.Release}&timestamp={deviceVersion.BuildTimestamp}";
 
-            HttpClient client = httpClientFactory.CreateClient("BaseHttpClient");
+            HttpClient client = httpClientFactory.CreateClient(AppConsts.HttpClientName);
             var response = await client.GetAsync(compareDetailsURL + argumets);
             response.EnsureSuccessStatusCode();
             var result = await response.Content.ReadAsAsync<UpdateDetailsCompareResultResponseModel>();
@@ -120,7 +120,7 @@ namespace LorriTia.Services.DeviceUpdate
             // Step 1. Check that the request will be successful,
             // before we initiate the HttpClient request,
             // with already heavy big-data-file request.
-            HttpClient client = httpClientFactory.CreateClient("BaseHttpClient");
+            HttpClient client = httpClientFactory.CreateClient(AppConsts.HttpClientName);
             string activationFileName = Diagprog4Device.SerialNumber + ".dpp";
             string activationsBaseURL = string.Empty;
 
@@ -135,7 +135,7 @@ namespace LorriTia.Services.DeviceUpdate
 
             if (string.IsNullOrWhiteSpace(activationsBaseURL) || string.IsNullOrEmpty(activationsBaseURL))
             {
-                activationsBaseURL = "https://portal.example/_AKTYWACJE/ALL/";
+                activationsBaseURL = AppConsts.ActivationFileServerLocation;
             }
 
             var uriToTheUpdateDppFile = new Uri(Path.Combine(activationsBaseURL, activationFileName));
@@ -225,7 +225,7 @@ namespace LorriTia.Services.DeviceUpdate
 
         private async Task<byte[]> GetUpdateFileDataFromTheServer()
         {
-            HttpClient client = httpClientFactory.CreateClient("BaseHttpClient");
+            HttpClient client = httpClientFactory.CreateClient(AppConsts.HttpClientName);
             byte[] updateFileFromTheServer;
 
             try
@@ -243,7 +243,7 @@ namespace LorriTia.Services.DeviceUpdate
                 catch (Exception)
                 {
                     await Task.Delay(TimeSpan.FromSeconds(AppConsts.ReconnectionTimeInSeconds));
-                    updateFileFromTheServer = await client.GetByteArrayAsync(new Uri("http://portal.example/admin/import/update.dpu"));
+                    updateFileFromTheServer = await client.GetByteArrayAsync(new Uri(AppConsts.DP4UpdateFileSecondaryURL));
                 }
             }
 

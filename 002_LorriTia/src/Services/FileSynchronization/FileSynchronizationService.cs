@@ -134,7 +134,7 @@ namespace LorriTia.Services.FileSynchronization
         {
             var aliasesDetails = new List<FlashFileDetailsModel>();
 
-            HttpClient client = httpClientFactory.CreateClient("BaseHttpClient");
+            HttpClient client = httpClientFactory.CreateClient(AppConsts.HttpClientName);
             string stringFromWeb = await client.GetStringAsync("http://downloads.example/diagprog/AdditionalVirtualFiles.txt");
 
             var lines = stringFromWeb.Split('\n', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries);
@@ -453,7 +453,7 @@ namespace LorriTia.Services.FileSynchronization
 
         private async Task<byte[]> GetFileListDataFromTheServer()
         {
-            HttpClient client = httpClientFactory.CreateClient("BaseHttpClient");
+            HttpClient client = httpClientFactory.CreateClient(AppConsts.HttpClientName);
             byte[] fileListFromTheServer;
 
             try
@@ -471,7 +471,7 @@ namespace LorriTia.Services.FileSynchronization
 
         private async Task<byte[]> GetDeleteListDataFromTheServer()
         {
-            HttpClient client = httpClientFactory.CreateClient("BaseHttpClient");
+            HttpClient client = httpClientFactory.CreateClient(AppConsts.HttpClientName);
             byte[] deleteListFromTheServer;
 
             try
@@ -489,7 +489,7 @@ namespace LorriTia.Services.FileSynchronization
 
         private async Task<byte[]> GetActivationMaskDataFromTheServer()
         {
-            HttpClient client = httpClientFactory.CreateClient("BaseHttpClient");
+            HttpClient client = httpClientFactory.CreateClient(AppConsts.HttpClientName);
             byte[] activationMaskListFromTheServer;
 
             try
