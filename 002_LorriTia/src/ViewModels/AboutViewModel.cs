@@ -76,8 +76,8 @@ namespace LorriTia.ViewModels
             // Exactly one button set is visible: accept/reject until the licence is accepted, then
             // only close. Both are recalculated on every navigation, so opening the screen after
             // acceptance shows just the close button.
-            AreAcceptRejectLicenseButtonsVisible = Common.SharedResources.LicenseWasAccepted?   false : true;
-            IsCloseButtonButtonsVisible = Common.SharedResources.LicenseWasAccepted? true : false;
+            AreAcceptRejectLicenseButtonsVisible = !SharedResources.LicenseWasAccepted;
+            IsCloseButtonButtonsVisible = SharedResources.LicenseWasAccepted;
         }
 
         public bool IsNavigationTarget(NavigationContext navigationContext)

@@ -37,7 +37,7 @@ namespace LorriTia.ViewModels
         {
             // Returning true makes Prism reuse this existing instance for every navigation to the
             // view instead of creating a new one, so the state held here survives navigation.
-            return (true);
+            return true;
         }
 
         public void OnNavigatedFrom(NavigationContext navigationContext)

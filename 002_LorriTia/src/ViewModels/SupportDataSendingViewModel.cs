@@ -97,10 +97,10 @@ namespace LorriTia.ViewModels
 
         private async Task HandleCancelSendingData()
         {
-            await Application.Current.Dispatcher.BeginInvoke((Action)(() =>
+            await Application.Current.Dispatcher.BeginInvoke(() =>
             {
                 CancelSendingDataButtonText = "Cancelling...";
-            }));
+            });
 
             // Only raises the shared flag. Send and SendLogFiles check it at fixed points, so an
             // upload already under way finishes before the cancel is noticed.
@@ -246,7 +246,7 @@ namespace LorriTia.ViewModels
 
         private async Task CloseSupportDataSendingView()
         {
-            await Application.Current.Dispatcher.BeginInvoke((Action)(() =>
+            await Application.Current.Dispatcher.BeginInvoke(() =>
             {
                 // The view is matched through ToString, which by default returns the type's full
                 // name. At most one matching view may be in the region, since SingleOrDefault
@@ -259,7 +259,7 @@ namespace LorriTia.ViewModels
                 {
                     regionManager.Regions[RegionNames.ContentRegion].Remove(viewToRemove);
                 }
-            }));
+            });
         }
 
 
@@ -273,10 +273,10 @@ namespace LorriTia.ViewModels
                 { "ViewToNavigateAfterInitialization", ViewsAvailableForNavigation.SupportDataSending }
             };
 
-            await Application.Current.Dispatcher.BeginInvoke((Action)(() =>
+            await Application.Current.Dispatcher.BeginInvoke(() =>
             {
                 regionManager.RequestNavigate(RegionNames.ContentRegion, "DeviceInitializationView", navigationParams);
-            }));
+            });
         }
 
 
@@ -332,7 +332,7 @@ namespace LorriTia.ViewModels
                         };
 
 
-                        preparedFiles.SetValue(fileToPrepare, counter - 1);
+                        preparedFiles[counter - 1] = fileToPrepare;
 
                         counter++;
                     }
@@ -723,13 +723,12 @@ namespace LorriTia.ViewModels
 
             try
             {
-                var handler = PlatformDiagprog4Device.DeviceDirectHandler;
                 // DataCounter matches the length of the 16-byte zero data buffer.
                 await PlatformDiagprog4Device.ReadHidReport(new HidCommandModel()
                 {
                     Command = (byte)DiagProdCommand.STORE_LOG,
                     Parameter = (ushort)DiagProdCommandParameter.STORE_LOG,
-                    DataCounter = (byte)16,
+                    DataCounter = 16,
                     Data = new byte[16]
                 }, false);
             }
@@ -745,10 +744,10 @@ namespace LorriTia.ViewModels
 
         private async Task ChangeProcessingMessage(string newProcessingMesage)
         {
-            await Application.Current.Dispatcher.BeginInvoke((Action)(() =>
+            await Application.Current.Dispatcher.BeginInvoke(() =>
             {
                 CurrentOperationLabelText = newProcessingMesage;
-            }));
+            });
         }
 
         /// <summary>
