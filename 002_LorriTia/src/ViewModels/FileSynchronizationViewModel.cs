@@ -898,7 +898,7 @@ namespace LorriTia.ViewModels
 
         private async Task DownloadFilesForActivePrograms()
         {
-            List<FlashFileDetailsModel> programsToDownload = await GetFilesListForActivePrograms();
+            List<FlashFileDetailsModel> filesToDownload = await GetFilesListForActivePrograms();
 
             string notDownloadedFiles = string.Empty;
             int notDownloadedFilesCounter = 0;
@@ -908,7 +908,7 @@ namespace LorriTia.ViewModels
 
             HttpClient httpClient = httpClientFactory.CreateClient(AppConsts.HttpClientName);
 
-            foreach (var programToDownload in programsToDownload)
+            foreach (var fileToDownload in filesToDownload)
             {
                 // Check flag for cancel operation
                 if (SharedResources.CancelOperationRequested)
@@ -928,10 +928,10 @@ namespace LorriTia.ViewModels
                     throw new InsufficientDiskSpaceException();
                 }
 
-                await ChangeProcessingMessage($"Downloading file {programToDownload.Filename}" +
-                    $"\nFile {programsToDownload.IndexOf(programToDownload) + 1} of {programsToDownload.Count}");
+                await ChangeProcessingMessage($"Downloading file {fileToDownload.Filename}" +
+                    $"\nFile {filesToDownload.IndexOf(fileToDownload) + 1} of {filesToDownload.Count}");
 
-                var localPath = programToDownload.LocalPath;
+                var localPath = fileToDownload.LocalPath;
 
                 // This does nothing if the directory already exists.
                 Directory.CreateDirectory(Path.GetDirectoryName(localPath));
@@ -941,7 +941,7 @@ namespace LorriTia.ViewModels
                     // The catch-all also covers a malformed ServerUrl (UriFormatException) and
                     // request timeouts. Both take the same retry-then-skip path, so they never
                     // reach the step's HttpRequestException or TaskCanceledException catches.
-                    data = await httpClient.GetByteArrayAsync(new Uri(programToDownload.ServerUrl));
+                    data = await httpClient.GetByteArrayAsync(new Uri(fileToDownload.ServerUrl));
                 }
                 catch (Exception)
                 {
@@ -949,13 +949,13 @@ namespace LorriTia.ViewModels
                     try
                     {
                         await Task.Delay(TimeSpan.FromSeconds(AppConsts.ReconnectionTimeInSeconds)); // wait one second
-                        data = await httpClient.GetByteArrayAsync(new Uri(programToDownload.ServerUrl));
+                        data = await httpClient.GetByteArrayAsync(new Uri(fileToDownload.ServerUrl));
                     }
                     catch (Exception)
                     {
                         // Second attempt to download file failed too.
                         // Don't stop the program, but skip this file and continue with the other files
-                        notDownloadedFiles += $"{programToDownload.Filename}, ";
+                        notDownloadedFiles += $"{fileToDownload.Filename}, ";
                         // Skipped names pile up as "A.FLA, B.FLA, ", with a trailing separator.
                         ++notDownloadedFilesCounter;
                         continue;
@@ -974,7 +974,7 @@ namespace LorriTia.ViewModels
                     }
                     catch (IOException)
                     {
-                        var dialogMessage = $"Error occured while saving '{programToDownload.Filename}'. " +
+                        var dialogMessage = $"Error occured while saving '{fileToDownload.Filename}'. " +
                             $"File is used by other process.\nWould you like to continue without saving it?";
 
                         var dialogResult = await wrappedDialogService.ShowConfirmCancelDialog(dialogMessage);
@@ -1001,7 +1001,7 @@ namespace LorriTia.ViewModels
         /// </summary>
         private async Task<List<FlashFileDetailsModel>> GetFilesListForActivePrograms()
         {
-            List<FlashFileDetailsModel> programsToDownload = new List<FlashFileDetailsModel>();
+            List<FlashFileDetailsModel> filesToDownload = new List<FlashFileDetailsModel>();
 
             List<FlashFileDetailsModel> flashFilesList = SharedResources.FlashFilesDetails;
             List<ActivationMaskModel> activationMasks = Diagprog4Device.ActivationMasksForActivePrograms;
@@ -1041,13 +1041,13 @@ namespace LorriTia.ViewModels
                 {
                     if (await FlashFileShouldBeDownloadedToSDCard(flashFile))
                     {
-                        programsToDownload.Add(flashFile);
+                        filesToDownload.Add(flashFile);
                         continue;
                     }
                 }
 
             }
-            return programsToDownload;
+            return filesToDownload;
         }
 
         private bool IsFlashFileFittingMask(string flashFileName, string activationMask)
